@@ -1,0 +1,11 @@
+using System;
+
+namespace Mind
+{
+    class MasterPageItem
+    {
+        public string Title { get; set; }
+        public string IconSource { get; set; }
+        public Type TargetType { get; set; }
+    }
+}
