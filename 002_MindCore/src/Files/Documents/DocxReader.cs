@@ -49,7 +49,8 @@ public static partial class DocxReader
         // list item.
         if (HeadingLevel(style) is { } level)
             blocks.Add((new string('#', level) + " " + inline, false));
-        else if (numbering is not null)
+        // numId "0" means the numbering was removed, so the paragraph is not a list item.
+        else if (numbering is not null && numbering.Element(W + "numId")?.Attribute(W + "val")?.Value != "0")
         {
             var numberId = numbering.Element(W + "numId")?.Attribute(W + "val")?.Value ?? "0";
             // Depth is clamped to 0..8, so a level of 12 indents like level 8 (16 spaces) and an

@@ -234,7 +234,7 @@ public static class RtfWriter
 
                 case > '\x7f':
                     // \u espera un entero con signo: los códigos por encima de 32767 llegan negativos.
-                    escaped.Append("\\u").Append((short)symbol).Append('?');
+                    escaped.Append("\\u").Append(((short)symbol).ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('?');
                     break;
 
                 default:
