@@ -98,7 +98,7 @@ public sealed class SupabaseSyncRemote : ISyncRemote
         // recognised.
         return doc.RootElement.EnumerateArray().Select(r => new PushResult(
             r.GetProperty("id").GetGuid(),
-            r.GetProperty("status").GetString() == "ok" ? PushStatus.Applied : PushStatus.Conflict)).ToList();
+            r.GetProperty("status").GetString() == "ok" ? PushStatus.Accepted : PushStatus.Conflict)).ToList();
     }
 
     // --- Dispositivo e IA ---

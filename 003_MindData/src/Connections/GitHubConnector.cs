@@ -33,12 +33,15 @@ public sealed class GitHubConnector
     private const int PageSize = 30;
 
     private readonly HttpClient http;
+    private readonly string api;
 
     /// <summary>Creates a connector around an HTTP client.</summary>
     /// <param name="http">The HTTP client.</param>
-    public GitHubConnector(HttpClient http)
+    /// <param name="api">The REST API's address; GitHub's own when not given.</param>
+    public GitHubConnector(HttpClient http, Uri? api = null)
     {
         this.http = http;
+        this.api = (api?.ToString() ?? "https://api.github.com/").TrimEnd('/');
     }
 
     /// <summary>
@@ -59,7 +62,7 @@ public sealed class GitHubConnector
     {
         // Escaping keeps an owner or name that contains "/" or "?" inside its own path segment
         // instead of changing the route.
-        string url = $"https://api.github.com/repos/{Uri.EscapeDataString(repo.Owner)}/" +
+        string url = $"{api}/repos/{Uri.EscapeDataString(repo.Owner)}/" +
                      $"{Uri.EscapeDataString(repo.Name)}/issues?state=open&per_page={PageSize}";
         IssueResponse[] response = await SendAsync<IssueResponse[]>(
                 HttpMethod.Get, url, token, body: null, ct) ?? Array.Empty<IssueResponse>();
@@ -83,8 +86,9 @@ public sealed class GitHubConnector
             items.Add(new GitHubItem(
                 issue.Number,
                 issue.Title ?? string.Empty,
-                issue.HtmlUrl ?? string.Empty,
                 issue.User?.Login ?? "ghost",
+                issue.HtmlUrl ?? string.Empty,
+                isPull,
                 (issue.Labels ?? new List<LabelResponse>())
                     .Select(static label => label.Name ?? string.Empty)
                     .Where(static name => name.Length > 0)
@@ -111,7 +115,7 @@ public sealed class GitHubConnector
     public async Task<string> CreateIssueAsync(
         string token, GitHubRepo repo, string title, string body, CancellationToken ct = default)
     {
-        string url = $"https://api.github.com/repos/{Uri.EscapeDataString(repo.Owner)}/" +
+        string url = $"{api}/repos/{Uri.EscapeDataString(repo.Owner)}/" +
                      $"{Uri.EscapeDataString(repo.Name)}/issues";
         string json = JsonSerializer.Serialize(new { title, body }, Json);
 
@@ -131,7 +135,7 @@ public sealed class GitHubConnector
     public async Task<string> WhoAmIAsync(string token, CancellationToken ct = default)
     {
         UserResponse? response = await SendAsync<UserResponse>(
-            HttpMethod.Get, "https://api.github.com/user", token, body: null, ct);
+            HttpMethod.Get, $"{api}/user", token, body: null, ct);
         return response?.Login ?? "GitHub";
     }
 

@@ -21,6 +21,10 @@ public sealed record GitHubRepo(string Owner, string Name)
         {
             s = uri.AbsolutePath.Trim('/');
         }
+        else if (s.StartsWith("github.com/", StringComparison.OrdinalIgnoreCase) || s.StartsWith("www.github.com/", StringComparison.OrdinalIgnoreCase))
+        {
+            s = s[(s.IndexOf('/') + 1)..];
+        }
         var parts = s.Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // Extra segments are ignored: "o/n/pull/7" gives o/n; fewer than two gives null.
         return parts.Length >= 2 ? new GitHubRepo(parts[0], parts[1]) : null;
