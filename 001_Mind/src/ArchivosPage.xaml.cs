@@ -42,7 +42,7 @@ namespace Mind
                 _archivos = _lista.data;
                 _archivos ??= new List<Archivo>();
 
-                BindingContext = new ControlArchivoViewModel(_lista.data);
+                BindingContext = new ControlArchivoViewModel(_archivos);
 
                 await notificator.Notify(ToastNotificationType.Success,
                        _lista.title, _lista.message, TimeSpan.FromSeconds(0.7));

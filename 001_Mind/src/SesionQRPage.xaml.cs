@@ -132,7 +132,7 @@ namespace Mind
                             // the catch, and values below -1 are ignored.
                             if (Convert.ToInt32(result.Text) >= -1)
                             {
-                                Sesion _sesion = _sesionView.GetSelected();
+                                PickerID _sesion = _sesionView.GetSelected();
                                 // A session with Id -1 is passed as null, which records attendance
                                 // for the whole event.
                                 await guardaAsistenciaAsync(_sesion.Id == -1 ? null : _sesion.Id, Convert.ToInt32(result.Text), 1);

@@ -1,0 +1,11 @@
+namespace Mind
+{
+    /// <summary>The kind of a Notification.</summary>
+    public enum NotificationType
+    {
+        Info,
+        Success,
+        Warning,
+        Error,
+    }
+}
