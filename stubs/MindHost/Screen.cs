@@ -52,7 +52,7 @@ public sealed class Screen(Phone phone, Application app)
             case "menu":
                 var menu = Flyout() ?? throw new InvalidOperationException("No hay menú en esta pantalla.");
                 var list2 = Find<ListView>(_ => true, menu.Flyout);
-                list2.SelectedItem = list2.ItemsSource.Cast<object>().First(item => (string)item.GetType().GetProperty("Title")!.GetValue(item) == rest);
+                list2.SelectedItem = list2.ItemsSource.Cast<Mind.MasterPageItem>().First(item => item.Title == rest);
                 break;
             case "appointment":
                 var schedule = Find<SfSchedule>(_ => true);
@@ -83,8 +83,7 @@ public sealed class Screen(Phone phone, Application app)
         var page = Current;
         text.Append("== ").Append(page.Title ?? "").Append(" (").Append(page.GetType().Name).AppendLine(")");
         if (Flyout() is { } flyout)
-            text.Append("menú: ").AppendLine(string.Join(" | ", Find<ListView>(_ => true, flyout.Flyout).ItemsSource.Cast<object>()
-                .Select(item => item.GetType().GetProperty("Title")!.GetValue(item))));
+            text.Append("menú: ").AppendLine(string.Join(" | ", Find<ListView>(_ => true, flyout.Flyout).ItemsSource.Cast<Mind.MasterPageItem>().Select(item => item.Title)));
         var row = 0;
         Render(page, text, ref row);
         return text.ToString();
@@ -141,7 +140,7 @@ public sealed class Screen(Phone phone, Application app)
     private T Find<T>(Func<T, bool> match, Page page = null) where T : Element =>
         Visible(page ?? Current).OfType<T>().FirstOrDefault(match) ?? throw new InvalidOperationException($"No hay ese {typeof(T).Name} en pantalla.");
 
-    private bool Named(Element element, string name) => element.FindByName(name) == element || Current.FindByName(name) == element;
+    private bool Named(Element element, string name) => Current.FindByName(name) == element;
 
     /// <summary>Every list row on the page, numbered in the order they are shown.</summary>
     private IEnumerable<(ListView List, int Row)> Rows() =>

@@ -19,7 +19,7 @@ public static class OdtReader
             ?? throw new InvalidDataException("No es un documento de OpenDocument: le falta content.xml.");
         var styles = content.Root?.Element(Office + "automatic-styles");
         var context = new Context(
-            (styles?.Elements(Style + "style") ?? []).GroupBy(s => Attribute(s, Style + "name")).ToDictionary(g => g.Key, g => g.First()),
+            (styles?.Elements(Style + "style") ?? []).GroupBy(s => Attribute(s, Style + "name") ?? string.Empty).ToDictionary(g => g.Key, g => g.First()),
             OrderedLists(styles));
         var blocks = new List<(string Text, bool List)>();
         var body = content.Root?.Element(Office + "body")?.Element(Office + "text");
