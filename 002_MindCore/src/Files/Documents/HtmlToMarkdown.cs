@@ -154,7 +154,7 @@ public static partial class HtmlToMarkdown
                     else text.Node(child, false, false, null);
                 }
 
-                Blocks.Add((prefix + Lines(text._inline.ToString() + string.Concat(text.Blocks.Select(b => " " + b.Text))).ReplaceLineEndings(" "), true));
+                Blocks.Add((prefix + text.Text().ReplaceLineEndings(" "), true));
                 foreach (var child in nested) List(child, depth + 1);
             }
         }
@@ -177,7 +177,14 @@ public static partial class HtmlToMarkdown
         {
             var walker = new Walker();
             foreach (var child in node.ChildNodes) walker.Node(child);
-            return Lines(walker._inline.ToString() + string.Concat(walker.Blocks.Select(b => " " + b.Text)));
+            return walker.Text();
+        }
+
+        /// <summary>Everything gathered, in order, one block a line.</summary>
+        private string Text()
+        {
+            Flush();
+            return string.Join("\n", Blocks.Select(b => b.Text));
         }
 
         /// <summary>Cada línea sin espacios a los lados y sin las vacías.</summary>
