@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace CloudStandIn;
 
-public sealed class Cloud(string apiKey)
+public sealed partial class Cloud(string apiKey)
 {
     public const string DefaultApiKey = "stand-in-publishable-key";
 
@@ -75,8 +75,16 @@ public sealed class Cloud(string apiKey)
         app.MapPost("/login/device", (Delegate)DeviceDecision);
         app.MapGet("/login/oauth/authorize", (Delegate)Authorize);
         app.MapPost("/login/oauth/access_token", (Delegate)OAuthToken);
+        MapSite(app);
+        MapAi(app);
         return app;
     }
+
+    /// <summary>The site's routes: the sign-in broker and the update check (Cloud.Site.cs).</summary>
+    partial void MapSite(WebApplication app);
+
+    /// <summary>The model routes: the site's AI and the own-key model API (Cloud.Ai.cs).</summary>
+    partial void MapAi(WebApplication app);
 
     // ---- Accounts ----
 

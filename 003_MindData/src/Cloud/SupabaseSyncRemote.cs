@@ -14,7 +14,7 @@ namespace Mind.Data.Cloud;
 /// Implementación REST directa del servidor de Supabase para el worker de sincronización. Usa HttpClient contra la
 /// API REST del backend (PostgREST + Auth + Storage + RPCs); la sesión y su refresco los gestiona SessionManager.
 /// </summary>
-public sealed class SupabaseSyncRemote : ISyncRemote
+public sealed partial class SupabaseSyncRemote : ISyncRemote
 {
     private const string PageColumns = "id,workspace_id,parent_id,title,icon,content,content_text,sort_key,"
                                        + "is_favorite,deleted_at,version,created_at,updated_at,server_updated_at";
