@@ -163,10 +163,13 @@ public sealed partial class Cloud(string apiKey)
     {
         if (Guard(context) is { } refused) return refused;
         var select = context.Request.Query["select"].FirstOrDefault()?.Split(',');
+        // column=eq.value filters keep the rows whose column holds that value.
+        var equal = context.Request.Query.Select(q => (Column: q.Key, Value: Filter(q.Value, "eq."))).Where(f => f.Value is not null).ToList();
         lock (_gate)
         {
             // Rows keep the order they were created in, the created_at order the app asks for.
             var rows = Table(CurrentUser(context)!.Id, table)
+                .Where(row => equal.All(f => row[f.Column]?.ToString() == f.Value))
                 .Select(row => select is null ? row.DeepClone() : new JsonObject(select.Select(c => KeyValuePair.Create(c, row[c]?.DeepClone()))));
             return Results.Json(new JsonArray([.. rows]));
         }

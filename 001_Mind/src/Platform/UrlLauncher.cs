@@ -1,7 +1,10 @@
+using System.Diagnostics;
+
 namespace Mind.Platform;
 
-// CONTRACT (issue 7)
+/// <summary>Abre un enlace o un fichero con el programa que el sistema tiene para él.</summary>
 public static class UrlLauncher
 {
-    public static void Open(string target) => throw new NotImplementedException();
+    public static void Open(string target) =>
+        Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
 }

@@ -2,8 +2,10 @@ using Mind.Data.Cloud;
 
 namespace Mind.Platform.Auth;
 
-// CONTRACT (issue 7): _http.Apply(credential) makes the credential the session SessionManager hands to the cloud clients.
+/// <summary>Lo que las llamadas a la Nube llevan de sesión: la de <see cref="SessionManager"/>, que sus clientes piden en cada llamada.</summary>
 public sealed class CloudHttp(SessionManager sessions)
 {
-    public void Apply(StoredCredential credential) => throw new NotImplementedException();
+    /// <summary>Makes the credential the session SessionManager hands to the cloud clients (and saves it in its store).</summary>
+    public void Apply(StoredCredential credential) =>
+        sessions.Set(credential.ToSession() ?? throw new ArgumentException("The credential has no access token or user id.", nameof(credential)));
 }
