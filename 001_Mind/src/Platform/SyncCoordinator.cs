@@ -29,9 +29,7 @@ public sealed class SyncCoordinator(SqlitePageRepository local, SupabaseSyncRemo
     /// <summary>Cancels a run in progress (sign-out).</summary>
     public void Stop()
     {
-        var stop = Interlocked.Exchange(ref _stop, new CancellationTokenSource());
-        stop.Cancel();
-        stop.Dispose();
+        Interlocked.Exchange(ref _stop, new CancellationTokenSource()).Cancel();
     }
 
     private async Task RunAsync()

@@ -1,7 +1,6 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Mind.Core.Persistence;
-using Mind.Core.Settings;
 using Mind.Core.Sync;
 using Mind.Data.Cloud;
 
