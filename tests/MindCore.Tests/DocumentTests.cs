@@ -41,6 +41,26 @@ public class DocumentTests
     }
 
     [Fact]
+    public void A_nested_task_keeps_its_own_checkbox()
+    {
+        const string html = "<ul><li>Proyecto<ul><li><input type=checkbox checked>paso</li></ul></li></ul>";
+
+        Assert.Equal("- Proyecto\n  - [x] paso", DocumentConversions.Read("t.html", Encoding.UTF8.GetBytes(html)).Markdown);
+    }
+
+    [Fact]
+    public void Odt_spans_take_their_style_from_styles_xml()
+    {
+        const string ns = "xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:style=\"urn:oasis:names:tc:opendocument:xmlns:style:1.0\" "
+            + "xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\" xmlns:fo=\"urn:oasis:names:tc:opendocument:xmlns:xsl-fo-compatible:1.0\"";
+        var odt = Zip.Of(
+            ("content.xml", $"<office:document-content {ns}><office:body><office:text><text:p>Muy <text:span text:style-name=\"Strong_20_Emphasis\">fuerte</text:span></text:p></office:text></office:body></office:document-content>"),
+            ("styles.xml", $"<office:document-styles {ns}><office:styles><style:style style:name=\"Strong_20_Emphasis\" style:family=\"text\"><style:text-properties fo:font-weight=\"bold\"/></style:style></office:styles></office:document-styles>"));
+
+        Assert.Equal("Muy **fuerte**", DocumentConversions.Read("a.odt", odt).Markdown);
+    }
+
+    [Fact]
     public void Reads_rtf_odt_and_epub()
     {
         var rtf = DocumentConversions.Read("carta.rtf", Encoding.ASCII.GetBytes(@"{\rtf1\ansi{\b Hola} mundo\par}"));
@@ -110,6 +130,27 @@ public class DocumentTests
         var back = DocumentConversions.Read("informe.docx", DocumentConversions.Write(document, FileConversions.Docx, Now));
 
         Assert.Equal(new MarkdownDocument("Informe", "## Resumen\n\nTexto *suave* y [sitio](https://example.com/x).\n\n1. uno\n1. dos\n- a\n\n> cita\n\n| **A** | **B** |\n| --- | --- |\n| 1 | 2 |"), back);
+    }
+
+    [Fact]
+    public void Control_characters_from_rtf_are_left_out_of_docx()
+    {
+        var rtf = DocumentConversions.Read("c.rtf", Encoding.ASCII.GetBytes(@"{\rtf1\ansi uno\'0bdos\par}"));
+
+        var back = DocumentConversions.Read("c.docx", DocumentConversions.Write(rtf, FileConversions.Docx, Now));
+
+        Assert.Equal("unodos", back.Markdown);
+    }
+
+    [Fact]
+    public void Relative_links_in_docx_are_external()
+    {
+        var docx = DocumentConversions.Write(new MarkdownDocument("", "[a](notas.md) [b](#sec) [c](/x/y)"), FileConversions.Docx, Now);
+
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(docx));
+        var rels = System.Xml.Linq.XDocument.Load(zip.GetEntry("word/_rels/document.xml.rels")!.Open()).Root!.Elements()
+            .Where(r => r.Attribute("Type")!.Value.EndsWith("/hyperlink"));
+        Assert.Equal(["notas.md:External", "#sec:External", "/x/y:External"], rels.Select(r => $"{r.Attribute("Target")?.Value}:{r.Attribute("TargetMode")?.Value}"));
     }
 
     [Fact]

@@ -42,6 +42,19 @@ public class SheetTests
     }
 
     [Fact]
+    public void Xlsx_date_cells_read_as_dates()
+    {
+        const string s = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        var xlsx = SheetConversions.Read("f.xlsx", Zip.Of(
+            ("xl/workbook.xml", $"<workbook xmlns=\"{s}\"><sheets><sheet name=\"F\"/></sheets></workbook>"),
+            ("xl/styles.xml", $"<styleSheet xmlns=\"{s}\"><numFmts><numFmt numFmtId=\"164\" formatCode=\"dd/mm/yyyy\\ hh:mm\"/></numFmts>"
+                + "<cellXfs><xf numFmtId=\"0\"/><xf numFmtId=\"14\"/><xf numFmtId=\"164\"/></cellXfs></styleSheet>"),
+            ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{s}\"><sheetData><row><c s=\"1\"><v>46095</v></c><c s=\"2\"><v>46095.395833333336</v></c><c s=\"0\"><v>46095</v></c></row></sheetData></worksheet>")));
+
+        Assert.Equal([["2026-03-14", "2026-03-14 09:30:00", "46095"]], xlsx.Rows);
+    }
+
+    [Fact]
     public void Writes_xlsx_csv_html_and_markdown()
     {
         var sheet = SheetConversions.Read("datos.csv", Encoding.UTF8.GetBytes("A,B\n1,\"x|y\"\n<b>,\n"));
@@ -55,6 +68,9 @@ public class SheetTests
         Assert.Contains("<tr><th>A</th><th>B</th></tr>\n<tr><td>1</td><td>x|y</td></tr>\n<tr><td>&lt;b&gt;</td><td></td></tr>", html);
         Assert.Equal("# datos\n\n| A | B |\n| --- | --- |\n| 1 | x\\|y |\n| <b> |  |\n", Utf8(SheetConversions.Write(sheet, FileConversions.Md)));
         Assert.Throws<ArgumentException>(() => SheetConversions.Write(sheet, FileConversions.Pdf));
+
+        var control = SheetConversions.Read("c.csv", Encoding.UTF8.GetBytes("uno\u000Bdos\u0001"));
+        Assert.Equal([["unodos"]], SheetConversions.Read("c.xlsx", SheetConversions.Write(control, FileConversions.Xlsx)).Rows);
     }
 
     [Fact]

@@ -144,7 +144,7 @@ public static partial class HtmlToMarkdown
             var marker = list.Name.Equals("ol", StringComparison.OrdinalIgnoreCase) ? "1. " : "- ";
             foreach (var item in list.ChildNodes.Where(n => n.Name.Equals("li", StringComparison.OrdinalIgnoreCase)))
             {
-                var box = item.Descendants("input").FirstOrDefault(i => i.GetAttributeValue("type", "") == "checkbox");
+                var box = item.Descendants("input").FirstOrDefault(i => i.GetAttributeValue("type", "") == "checkbox" && i.Ancestors("li").First() == item);
                 var prefix = new string(' ', depth * 2) + marker + (box is null ? "" : box.Attributes.Contains("checked") ? "[x] " : "[ ] ");
                 var text = new Walker();
                 var nested = new List<HtmlNode>();

@@ -18,8 +18,9 @@ public static class OdtReader
         var content = OfficeZip.Xml(zip, "content.xml")
             ?? throw new InvalidDataException("No es un documento de OpenDocument: le falta content.xml.");
         var styles = content.Root?.Element(Office + "automatic-styles");
+        var named = OfficeZip.Xml(zip, "styles.xml")?.Root?.Element(Office + "styles");
         var context = new Context(
-            (styles?.Elements(Style + "style") ?? []).GroupBy(s => Attribute(s, Style + "name") ?? string.Empty).ToDictionary(g => g.Key, g => g.First()),
+            new[] { styles, named }.SelectMany(s => s?.Elements(Style + "style") ?? []).GroupBy(s => Attribute(s, Style + "name") ?? string.Empty).ToDictionary(g => g.Key, g => g.First()),
             OrderedLists(styles));
         var blocks = new List<(string Text, bool List)>();
         var body = content.Root?.Element(Office + "body")?.Element(Office + "text");
@@ -139,7 +140,7 @@ public static class OdtReader
 
     private sealed record Context(IReadOnlyDictionary<string, XElement> Styles, ISet<(string Style, int Level)> Ordered)
     {
-        /// <summary>Si el estilo automático pone negrita o cursiva.</summary>
+        /// <summary>Si el estilo, automático o de styles.xml, pone negrita o cursiva.</summary>
         public (bool Bold, bool Italic) Weight(string? name)
         {
             var properties = name is not null && Styles.TryGetValue(name, out var style) ? style.Element(Style + "text-properties") : null;

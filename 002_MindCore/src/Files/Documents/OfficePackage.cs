@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Mind.Core.Files.Documents;
@@ -31,6 +32,9 @@ internal static class OfficePackage
             foreach (var (path, xml) in parts.Select(p => (p.Path, p.Xml)).Prepend(("_rels/.rels", root)).Prepend(("[Content_Types].xml", types)))
             {
                 using var entry = zip.CreateEntry(path, CompressionLevel.Optimal).Open();
+                // XML cannot hold some control characters (U+0001, U+000B); they are left out of the text.
+                foreach (var text in xml.DescendantNodes().OfType<XText>())
+                    text.Value = new string(text.Value.Where(c => XmlConvert.IsXmlChar(c) || char.IsSurrogate(c)).ToArray());
                 xml.Save(entry, SaveOptions.DisableFormatting);
             }
         }
@@ -38,9 +42,9 @@ internal static class OfficePackage
         return stream.ToArray();
     }
 
-    /// <summary>Una parte de relaciones; los destinos con esquema (<c>https:</c>) son externos.</summary>
+    /// <summary>Una parte de relaciones; los enlaces son externos, también los relativos (<c>notas.md</c>, <c>#sec</c>).</summary>
     public static XDocument Relationships(IEnumerable<(string Id, string Type, string Target)> relationships) =>
         new(new XElement(Rel + "Relationships", relationships.Select(r => new XElement(Rel + "Relationship",
             new XAttribute("Id", r.Id), new XAttribute("Type", r.Type), new XAttribute("Target", r.Target),
-            Uri.TryCreate(r.Target, UriKind.Absolute, out _) ? new XAttribute("TargetMode", "External") : null))));
+            r.Type.EndsWith("/hyperlink", StringComparison.Ordinal) ? new XAttribute("TargetMode", "External") : null))));
 }

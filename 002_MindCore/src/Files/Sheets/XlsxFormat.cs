@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Mind.Core.Files.Documents;
 
@@ -28,6 +29,7 @@ public static class XlsxFormat
             ?? throw new InvalidDataException("Falta la primera hoja del libro de Excel.");
         var shared = (OfficeZip.Xml(zip, "xl/sharedStrings.xml")?.Root?.Elements(S + "si") ?? [])
             .Select(CellText).ToList();
+        var dates = DateStyles(OfficeZip.Xml(zip, "xl/styles.xml")?.Root);
 
         List<IReadOnlyList<string>> rows = [];
         foreach (var row in worksheet.Root?.Element(S + "sheetData")?.Elements(S + "row") ?? [])
@@ -42,7 +44,7 @@ public static class XlsxFormat
             {
                 var column = Column(cell.Attribute("r")?.Value) ?? cells.Count;
                 while (cells.Count < column) cells.Add(string.Empty);
-                cells.Add(Value(cell, shared));
+                cells.Add(Value(cell, shared, dates));
             }
 
             rows.Add(cells);
@@ -69,8 +71,8 @@ public static class XlsxFormat
         ]);
     }
 
-    /// <summary>El texto de una celda según su tipo: compartido, en línea, booleano, fórmula, error o número.</summary>
-    private static string Value(XElement cell, IReadOnlyList<string> shared)
+    /// <summary>El texto de una celda según su tipo: compartido, en línea, booleano, fórmula, error, fecha o número.</summary>
+    private static string Value(XElement cell, IReadOnlyList<string> shared, ISet<int> dates)
     {
         var value = cell.Element(S + "v")?.Value ?? string.Empty;
         return cell.Attribute("t")?.Value switch
@@ -78,8 +80,31 @@ public static class XlsxFormat
             "s" => int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var index) && index < shared.Count ? shared[index] : string.Empty,
             "inlineStr" => cell.Element(S + "is") is { } inline ? CellText(inline) : string.Empty,
             "b" => value == "1" ? "TRUE" : "FALSE",
+            null or "n" when int.TryParse(cell.Attribute("s")?.Value, out var style) && dates.Contains(style)
+                && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var serial) && serial is >= 0 and < 2958466 => Date(serial),
             _ => value,
         };
+    }
+
+    /// <summary>Una fecha de Excel (días desde 1899-12-30) como <c>2026-03-14</c>, con su hora si la tiene; una hora sola como <c>09:30:00</c>.</summary>
+    private static string Date(double serial)
+    {
+        var date = DateTime.FromOADate(serial);
+        return date.ToString(serial < 1 ? "HH:mm:ss" : date.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Los estilos de celda (su posición en <c>cellXfs</c>) con formato de fecha u hora: los de fábrica 14 a 22 y 45 a 47,
+    /// y los propios cuyo código, sin textos entre comillas ni corchetes, lleva año, día, hora o segundos.
+    /// </summary>
+    private static HashSet<int> DateStyles(XElement? styles)
+    {
+        var own = (styles?.Element(S + "numFmts")?.Elements(S + "numFmt") ?? [])
+            .Where(f => Regex.IsMatch(Regex.Replace(f.Attribute("formatCode")?.Value ?? "", @"""[^""]*""|\[[^\]]*]|\\.", ""), "[ydhs]", RegexOptions.IgnoreCase))
+            .Select(f => f.Attribute("numFmtId")?.Value).ToHashSet();
+        return (styles?.Element(S + "cellXfs")?.Elements(S + "xf") ?? []).Select((xf, i) => (Id: xf.Attribute("numFmtId")?.Value, Index: i))
+            .Where(xf => int.TryParse(xf.Id, out var id) && id is >= 14 and <= 22 or >= 45 and <= 47 || own.Contains(xf.Id))
+            .Select(xf => xf.Index).ToHashSet();
     }
 
     /// <summary>El texto de una cadena, también la de varios trozos con formato, sin las guías fonéticas.</summary>
