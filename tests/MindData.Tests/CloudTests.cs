@@ -165,4 +165,31 @@ public class CloudTests(StandIn cloud) : IClassFixture<StandIn>
         Assert.False(offline.IsSignedIn);
         await Assert.ThrowsAsync<CloudException>(() => offline.GetValidSessionAsync(false));
     }
+
+    [Fact]
+    public async Task A_server_that_never_answers_fails_refresh_as_cloud_error_and_sign_out_still_ends()
+    {
+        using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start(); // takes the connection and never answers
+        var config = new SupabaseConfig(new Uri($"http://127.0.0.1:{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}/"), "clave");
+        var store = new FileSessionStore(Path.Combine(Directory.CreateTempSubdirectory("mind-session").FullName, "session.json"));
+        store.Save(new AuthSession("acceso", "renovar", DateTimeOffset.UtcNow.AddHours(1), Guid.NewGuid(), "a@mind.test", null));
+        var sessions = new SessionManager(new SupabaseAuthClient(new HttpClient { Timeout = TimeSpan.FromMilliseconds(300) }, config, TimeProvider.System), store, TimeProvider.System);
+
+        Assert.Null((await Assert.ThrowsAsync<CloudException>(() => sessions.GetValidSessionAsync(true))).StatusCode);
+        Assert.True(sessions.IsSignedIn);
+        await sessions.SignOutAsync();
+        Assert.False(sessions.IsSignedIn);
+    }
+
+    [Fact]
+    public async Task Sign_out_on_a_new_install_without_a_session_folder()
+    {
+        var store = new FileSessionStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "session.json"));
+        var sessions = new SessionManager(new SupabaseAuthClient(cloud.Http, cloud.Config, TimeProvider.System), store, TimeProvider.System);
+
+        await sessions.SignOutAsync();
+
+        Assert.False(sessions.IsSignedIn);
+    }
 }

@@ -23,5 +23,8 @@ public sealed class FileSessionStore(string path) : ISessionStore
         File.WriteAllText(path, JsonSerializer.Serialize(session));
     }
 
-    public void Clear() => File.Delete(path);
+    public void Clear()
+    {
+        if (File.Exists(path)) File.Delete(path);
+    }
 }

@@ -51,8 +51,9 @@ public sealed class SupabaseAuthClient(HttpClient http, SupabaseConfig config, T
         {
             return await http.SendAsync(request, ct);
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
+            // A server that never answers ends in the client's timeout, which is no cancellation by the caller.
             throw new CloudException("Sin conexión con la Nube.", null, ex);
         }
     }
