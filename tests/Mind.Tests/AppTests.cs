@@ -144,4 +144,31 @@ public class AppTests(EventsServerFixture events) : IClassFixture<EventsServerFi
 
         public Task<JsonParticipante> RegistraAsistenciaEventoDataAsync(int evento, int usuario) => throw new NotSupportedException();
     }
+
+    [Fact]
+    public async Task The_readme_start_stops_its_events_server_and_keeps_its_log_off_the_screen()
+    {
+        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var command = File.ReadLines(Path.Combine(root, "README.md")).Single(l => l.Contains("EventsServer.dll"))
+            .Replace("dotnet build Mind.sln && ", "").Replace("8080", port.ToString())
+            .Replace("properties.json", Path.Combine(Directory.CreateTempSubdirectory("mind-start").FullName, "p.json"));
+
+        // Its own process group, so that whatever the command leaves behind can be ended here.
+        using var start = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("setsid", ["bash", "-c", command])
+            { WorkingDirectory = root, RedirectStandardInput = true, RedirectStandardOutput = true });
+        var screen = start.StandardOutput.ReadToEndAsync();
+        start.StandardInput.WriteLine("quit");
+        Assert.True(start.WaitForExit(60_000));
+        await Task.Delay(1000);
+        var listening = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port);
+        System.Diagnostics.Process.Start("kill", ["--", $"-{start.Id}"]).WaitForExit();
+
+        Assert.False(listening);
+        Assert.Contains("órdenes:", await screen);
+        Assert.DoesNotContain("info:", await screen);
+    }
 }
