@@ -26,3 +26,16 @@ public sealed record AiSuggestion(AiTask Task, string Icon)
     public string Label => Task.Label;
     public string Description => Task.Description;
 }
+
+/// <summary>
+/// The AI sidebar: its task suggestions, and the apply requests that the main window writes into the note.
+/// </summary>
+public sealed class NoteSidebarViewModel
+{
+    public IReadOnlyList<AiSuggestion> Suggestions { get; } =
+        [.. AiTasks.BuiltIn.Select(t => new AiSuggestion(t, Mind.Core.Market.MarketIcons.For(t.Id, Mind.Core.Market.MarketCategory.AiSkills).Icon))];
+
+    public event EventHandler<ApplyNoteRequest>? ApplyRequested;
+
+    public void RequestApply(ApplyNoteRequest request) => ApplyRequested?.Invoke(this, request);
+}
