@@ -148,10 +148,13 @@ public sealed class ConvertViewModel(TransformPipeline pipeline)
 {
     public ObservableCollection<RecentConversionViewModel> Recent { get; } = [];
 
-    public void Refresh()
+    /// <summary>Lists the pipeline's conversions, newest first, leaving out those whose file is gone.</summary>
+    public async Task RefreshAsync(CancellationToken ct = default)
     {
+        var recent = await Task.Run(() => pipeline.Recent.Where(r => System.IO.File.Exists(r.OutputPath)).OrderByDescending(r => r.At).ToList(), ct);
+        ct.ThrowIfCancellationRequested();
         Recent.Clear();
-        foreach (var r in pipeline.Recent.OrderByDescending(r => r.At))
+        foreach (var r in recent)
             Recent.Add(new RecentConversionViewModel($"{r.SourceName} → {System.IO.Path.GetFileName(r.OutputPath)}", r.OutputPath, r.At));
     }
 

@@ -39,12 +39,14 @@ public sealed partial class MainViewModel
     {
         IsWelcomeVisible = false;
         _sync.Stop();
+        Notice = "Local mode: your notes stay on this computer.";
         return Task.CompletedTask;
     }
 
     private async Task UseCloudModeCoreAsync()
     {
         IsWelcomeVisible = false;
+        Notice = "";
         if (!_sessions.IsSignedIn) { IsLoginOpen = true; return; }
         await _sync.SyncNowAsync();
     }
@@ -162,14 +164,15 @@ public sealed partial class MainViewModel
 
     private bool CanConvertFile => SourceExtension != "" && TargetFormat != "" && !Converting;
 
-    private Task OpenFilesCoreAsync()
+    private async Task OpenFilesCoreAsync()
     {
         _filesCts?.Cancel();
-        _filesCts = new CancellationTokenSource();
+        var cts = _filesCts = new CancellationTokenSource();
         IsFilesOpen = true;
-        _convertViewModel.Refresh();
         SignalConvert(SourceExtension);
-        return Task.CompletedTask;
+        try { await _convertViewModel.RefreshAsync(cts.Token); }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { ErrorLog.Record("Files", ex, "listing recent conversions"); }
     }
 
     /// <summary>Rebuilds the target families of the source file, the current one being the family of ext.</summary>
@@ -203,7 +206,7 @@ public sealed partial class MainViewModel
             _transformSessionId = job.Session;
             var output = await job.Output;
             if (_transformSessionId == job.Session) ConvertedName = System.IO.Path.GetFileName(output);
-            _convertViewModel.Refresh();
+            await _convertViewModel.RefreshAsync();
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
