@@ -24,7 +24,7 @@ public sealed partial class MainViewModel
 
     public ObservableCollection<AiMessageViewModel> AiMessages => _aiMessages;
     public ObservableCollection<FloaterViewModel> Floaters { get; } = [];
-    public static AiMode[] AiModes => Enum.GetValues<AiMode>();
+    public AiMode[] AiModes => Enum.GetValues<AiMode>();
 
     [ObservableProperty]
     public partial bool IsAiOpen { get; set; }

@@ -78,7 +78,7 @@ public sealed partial class MainViewModel
     public ObservableCollection<GlyphViewModel> Glyphs { get; } = [];
     public ObservableCollection<MarketItemViewModel> MarketItems { get; } = [];
     public ObservableCollection<MarketCategoryViewModel> MarketCategories { get; } = [];
-    public static GlyphTab[] GlyphTabs => Enum.GetValues<GlyphTab>();
+    public GlyphTab[] GlyphTabs => Enum.GetValues<GlyphTab>();
 
     /// <summary>The active page's text, as the page store holds it.</summary>
     [ObservableProperty]

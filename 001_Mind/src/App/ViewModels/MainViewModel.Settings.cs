@@ -18,7 +18,7 @@ public sealed partial class MainViewModel
     private IReadOnlyList<TeamMemberRow> _teamMembers = [];
 
     public IReadOnlyList<SettingsSectionViewModel> SettingsSections { get; }
-    public static TeamsPage[] TeamsPages => Enum.GetValues<TeamsPage>();
+    public TeamsPage[] TeamsPages => Enum.GetValues<TeamsPage>();
     public ObservableCollection<TeamTaskViewModel> Board { get; } = [];
     public ObservableCollection<PersonViewModel> TeamMembers { get; } = [];
 
