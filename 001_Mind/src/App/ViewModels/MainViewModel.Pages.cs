@@ -289,6 +289,7 @@ public sealed partial class MainViewModel
     {
         _marketCategory = category;
         RefreshMarketItems();
+        RefreshConnections();
         RefreshMarketLayout();
     }
 
@@ -300,8 +301,7 @@ public sealed partial class MainViewModel
             var look = MarketIcons.For(item.Id, item.Category);
             MarketItems.Add(new MarketItemViewModel(item.Id, item.Name, item.Tagline, look.Icon, look.Color, item.IsPro));
         }
-        var connections = _marketCategory is null or MarketCategory.Connections ? ShownConnections().Count() : 0;
-        var total = MarketItems.Count + connections;
+        var total = MarketItems.Count + ShownConnections().Count();
         MarketSummary = total == 1 ? "1 item" : $"{total} items";
         MarketEmptyText = total > 0 ? "" : MarketQuery.Trim().Length > 0 ? $"Nothing matches \"{MarketQuery.Trim()}\"." : "Nothing has been shared yet.";
     }
@@ -312,8 +312,10 @@ public sealed partial class MainViewModel
         foreach (var card in ShownConnections()) LiveConnections.Add(card);
     }
 
-    private IEnumerable<ConnectionViewModel> ShownConnections()
+    /// <summary>The cards of ConnectionCatalog.Working that match the query, in "All" and "Connections".</summary>
+    private IEnumerable<ConnectionViewModel> ShownConnections(bool anyCategory = false)
     {
+        if (!anyCategory && _marketCategory is not (null or MarketCategory.Connections)) return [];
         var shown = ConnectionCatalog.Search(MarketQuery).Select(s => s.Id).ToHashSet();
         return _allConnections.Where(c => shown.Contains(c.Service.Id));
     }
@@ -323,7 +325,7 @@ public sealed partial class MainViewModel
     {
         MarketCategories.Clear();
         var counts = MarketCatalog.Categories.Select(c => (c, n: c.Category == MarketCategory.Connections
-            ? (MarketQuery.Trim().Length == 0 ? MarketCatalog.CountIn(c.Category) : ShownConnections().Count())
+            ? ShownConnections(anyCategory: true).Count()
             : MarketCatalog.Search(c.Category, MarketQuery).Count)).ToList();
         MarketCategories.Add(new MarketCategoryViewModel(null, "All", MarketIcons.ForCategory(null), counts.Sum(x => x.n)));
         foreach (var (c, n) in counts.Where(x => x.n > 0 || x.c.Category == _marketCategory))
