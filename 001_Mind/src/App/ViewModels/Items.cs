@@ -41,8 +41,15 @@ public sealed partial class PageItemViewModel(Guid id, PageItemViewModel? parent
     [ObservableProperty]
     public partial string Title { get; set; } = "";
 
+    /// <summary>The page icon as stored (<c>emoji:1f4d3</c>).</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Glyph))]
     public partial string Icon { get; set; } = "";
+
+    /// <summary>The emoji an <c>emoji:</c> icon stands for (code points joined by "-"), or "".</summary>
+    public string Glyph => Icon.StartsWith("emoji:", StringComparison.Ordinal)
+        ? string.Concat(Icon[6..].Split('-').Select(hex => int.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out var cp) && cp is > 0 and <= 0x10FFFF && cp is < 0xD800 or > 0xDFFF ? char.ConvertFromUtf32(cp) : ""))
+        : "";
 
     [ObservableProperty]
     public partial bool IsActive { get; set; }

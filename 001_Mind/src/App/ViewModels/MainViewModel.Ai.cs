@@ -79,7 +79,7 @@ public sealed partial class MainViewModel
     private async Task RunAiTaskAsync(AiTask task, bool cloudOnly)
     {
         if (ActiveTab is not { } tab) { AddFloater("Open a page first", AiIcon); return; }
-        IsAiOpen = true;
+        await OpenAiAsync();
         var page = await _pages.GetAsync(tab.PageId);
         if (page is null) return;
         _aiSessionTool = task.Id;

@@ -61,7 +61,7 @@ public sealed partial class MainViewModel
         _allConnections = [.. ConnectionCatalog.Working.Select(s => new ConnectionViewModel(s, connectionStore.Get(s.Id)))];
         SettingsSections = [.. Enum.GetValues<SettingsSection>().Select(s => new SettingsSectionViewModel(s, s.ToString()) { IsSelected = s == SettingsSection })];
         Sidebar.ApplyRequested += OnApplyRequested;
-        _sync.StatusChanged += (_, _) => _dispatcher.InvokeAsync(() => SaveStatus = _sync.StatusText);
+        _sync.StatusChanged += (_, _) => _dispatcher.InvokeAsync(OnSyncStatusChangedAsync);
         RefreshMarketItems();
         RefreshConnections();
         RefreshMarketLayout();
@@ -102,6 +102,19 @@ public sealed partial class MainViewModel
             OnPropertyChanged();
             _ = RenameAsync(tab.PageId, value);
         }
+    }
+
+    /// <summary>Shows the sync's status; pages that a run pulled or changed show in the tree and the open page.</summary>
+    private async Task OnSyncStatusChangedAsync()
+    {
+        SaveStatus = _sync.StatusText;
+        if (_sync.LastReport is not { } report || report.Pulled + report.Changed.Count == 0) return;
+        try
+        {
+            await LoadTreeAsync();
+            await ShowActivePageAsync();
+        }
+        catch (Exception ex) { ErrorLog.Record("Sync", ex, "reloading the tree"); }
     }
 
     private async Task RenameAsync(Guid id, string title)
