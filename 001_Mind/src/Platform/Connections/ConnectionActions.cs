@@ -34,7 +34,7 @@ public sealed partial class ConnectionActions(ConnectionStore store, GitHubConne
         var markdown = GitHubConnector.ToMarkdown(repo, items, pulls);
         await pages.UpdateContentAsync(page.Id, AppendParagraphs(page.ContentJson, markdown),
             page.ContentText.Length == 0 ? markdown : $"{page.ContentText.TrimEnd('\n')}\n\n{markdown}", ct);
-        return $"{items.Count} {(pulls ? "pull requests" : "issues")} de {repo} en la página.";
+        return $"{(pulls ? "Pull requests" : "Issues")} abiertos de {repo} en la página: {items.Count}.";
     }
 
     /// <summary>A GitHub address anywhere in the title or the body first, else a line that is only owner/name.</summary>

@@ -41,7 +41,7 @@ internal static class Converters
         var data = await File.ReadAllBytesAsync(source.Path, ct);
         var result = group switch
         {
-            FileGroup.Imagen => Image(data, target),
+            FileGroup.Imagen => Image(source, data, target),
             FileGroup.Documento => Document(source, data, target, now),
             _ => Sheet(source, data, target),
         };
@@ -79,9 +79,10 @@ internal static class Converters
         ["bmp"] = MagickFormat.Bmp, ["tiff"] = MagickFormat.Tiff,
     };
 
-    private static byte[] Image(byte[] data, FileFormat target)
+    private static byte[] Image(FileEntry source, byte[] data, FileFormat target)
     {
-        using var image = new MagickImage(data);
+        // An icon has no signature that ImageMagick knows it by, so it is told.
+        using var image = new MagickImage(data, new MagickReadSettings { Format = source.Extension == FileConversions.Ico.Extension ? MagickFormat.Ico : MagickFormat.Unknown });
         image.AutoOrient();
         return target.Extension switch
         {

@@ -58,9 +58,10 @@ public sealed class TransformPipeline(AppPaths paths, TimeProvider clock)
 
     private async Task<string> RunAsync(Guid session, FileEntry source, FileFormat target, CancellationTokenSource cts)
     {
-        var output = FreePath(source, target);
+        string? output = null;
         try
         {
+            output = FreePath(source, target);
             await Converters.ConvertAsync(source, target, output, clock.GetUtcNow(), cts.Token);
             cts.Token.ThrowIfCancellationRequested();
             lock (_gate)
@@ -74,7 +75,7 @@ public sealed class TransformPipeline(AppPaths paths, TimeProvider clock)
         {
             // A cancelled or failed conversion leaves no half-written file behind, and a cancelled one ends as
             // cancelled whatever the engine threw when it was stopped.
-            File.Delete(output);
+            if (output is not null) File.Delete(output);
             cts.Token.ThrowIfCancellationRequested();
             throw;
         }
