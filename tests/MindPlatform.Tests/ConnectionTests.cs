@@ -62,7 +62,7 @@ public class ConnectionTests(StandIn cloud) : IClassFixture<StandIn>
 
         var prompt = await manager.StartDeviceFlowAsync(GitHub);
         var finish = manager.FinishDeviceFlowAsync(GitHub, prompt);
-        while (cloud.Cloud.DevicePolls(prompt.DeviceCode) == 0) await Task.Delay(50);
+        while (cloud.Cloud.DevicePolls(prompt.DeviceCode) == 0 && !finish.IsCompleted) await Task.Delay(50);
         Assert.False(finish.IsCompleted);
         await cloud.Http.PostAsync(new Uri(cloud.Url, "login/device"), new FormUrlEncodedContent(new Dictionary<string, string>
         {
