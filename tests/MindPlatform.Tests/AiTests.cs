@@ -97,12 +97,13 @@ public sealed class AiTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.True((await client.GetQuotaAsync()).Used > before);
     }
 
-    /// <summary>The own key is handed in as a func here; the app reads it from the cx.claude connection (ConnectionStore).</summary>
     [Fact]
-    public async Task OwnClaudeKeyGivenToTheClient_IsUsedAndTheQuotaStaysTheSame_ButNotForCloudOnlyCalls()
+    public async Task StoredClaudeKey_IsUsedAndTheQuotaStaysTheSame_ButNotForCloudOnlyCalls()
     {
         standIn.Cloud.ModelKey = "sk-propia";
-        var (client, _) = await ClientAsync(() => "sk-propia");
+        var store = new ConnectionStore(Path.Combine(Directory.CreateTempSubdirectory("mind-ai").FullName, "connections.json"));
+        await store.UpdateAsync(new ConnectionCredential { ServiceId = Mind.Core.Connections.ConnectionCatalog.Claude.Id, ApiKey = "sk-propia" });
+        var (client, _) = await ClientAsync(store.ClaudeKey);
         var before = (await client.GetQuotaAsync()).Used;
 
         Assert.Contains("hola de nuevo", await AskAsync(client, AiPrompts.ForChat([], "hola de nuevo")));

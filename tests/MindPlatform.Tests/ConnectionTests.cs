@@ -109,20 +109,17 @@ public class ConnectionTests(StandIn cloud) : IClassFixture<StandIn>
         Assert.Equal(("cliente", null), (reopened.Get(GitHub.Id)!.ClientId, reopened.Get(GitHub.Id)!.AccessToken));
     }
 
-    [Fact(Skip = "until issue 8's AiClient lands")]
-    public async Task An_api_key_the_model_accepts_is_kept()
+    [Fact]
+    public async Task An_api_key_the_model_accepts_is_kept_and_one_it_refuses_is_not()
     {
-        await Manager(new ConnectionStore(_path)).ConnectApiKeyAsync(ConnectionCatalog.Claude, " sk-ant-buena ");
-        Assert.Equal("sk-ant-buena", new ConnectionStore(_path).ClaudeKey());
-    }
-
-    [Fact(Skip = "until issue 8's AiClient lands")]
-    public async Task An_api_key_the_model_refuses_is_not_kept()
-    {
+        cloud.Cloud.ModelKey = "sk-ant-buena";
         var store = new ConnectionStore(_path);
         var error = await Assert.ThrowsAsync<ConnectionException>(() => Manager(store).ConnectApiKeyAsync(ConnectionCatalog.Claude, "no-vale"));
         Assert.NotEmpty(ConnectionManager.ErrorMessage(error));
         Assert.Null(store.ClaudeKey());
+
+        await Manager(store).ConnectApiKeyAsync(ConnectionCatalog.Claude, " sk-ant-buena ");
+        Assert.Equal("sk-ant-buena", new ConnectionStore(_path).ClaudeKey());
     }
 
     [Fact]

@@ -44,7 +44,7 @@ public partial class App : Application
             var ai = new AiClient(http, new Uri(cloud.Url), cloud.ModelApiUrl, sessions, remote, connectionStore.ClaudeKey);
             var oauth = new OAuthConnector(http, connectionStore.Clients, clock);
             var connections = new ConnectionManager(connectionStore, oauth, ai, clock);
-            var actions = new ConnectionActions(connectionStore, new GitHubConnector(http), pages);
+            var actions = new ConnectionActions(connectionStore, new GitHubConnector(http, GitHubAddresses.FromEnvironment().Api), pages);
             var updates = new UpdateChecker(http, cloud.Url, typeof(App).Assembly.GetName().Version ?? new Version(1, 0));
 
             var viewModel = new MainViewModel(paths, settings, cloud, repository, pages, credentials, sessions, cloudHttp, remote,
