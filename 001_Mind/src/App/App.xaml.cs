@@ -3,7 +3,6 @@ using System.Windows;
 using Mind.App.ViewModels;
 using Mind.Core.Pages;
 using Mind.Core.Persistence;
-using Mind.Core.Settings;
 using Mind.Data;
 using Mind.Data.Ai;
 using Mind.Data.Cloud;
@@ -26,7 +25,7 @@ public partial class App : Application
             var paths = AppPaths.FromEnvironment();
             System.IO.Directory.CreateDirectory(paths.DataDirectory);
             ErrorLog.Path = paths.ErrorLogPath;
-            var settings = Workspaces.EnsureDefault(AppSettingsStore.Load(paths.SettingsPath));
+            var settings = AppSettingsStore.Load(paths.SettingsPath);
             AppSettingsStore.Save(paths.SettingsPath, settings);
             var workspace = settings.Workspaces.First(w => w.Id == settings.ActiveWorkspaceId);
             var cloud = CloudAddresses.FromEnvironment();

@@ -84,8 +84,7 @@ public sealed partial class MainViewModel
         if (page is null) return;
         _aiSessionTool = task.Id;
         _aiMessages.Add(new AiMessageViewModel { Role = AiTurn.User, Text = task.Label });
-        var raw = await StreamReplyAsync(AiPrompts.ForTask(task, page.Title, page.ContentText), cloudOnly,
-            task.Scope == AiTaskScope.Rewrite ? NoteApplyMode.Replace : NoteApplyMode.Append);
+        var raw = await StreamReplyAsync(AiPrompts.ForTask(task, page.Title, page.ContentText), cloudOnly, AiPrompts.ApplyMode(task));
         if (raw is null) return;
         var reply = AiReply.Parse(raw);
         _autoTitleSuggested = task.IncludeTitle && reply.Title is { Length: > 0 };

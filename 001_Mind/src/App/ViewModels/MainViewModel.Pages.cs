@@ -8,6 +8,7 @@ using Mind.Core.Market;
 using Mind.Core.Pages;
 using Mind.Core.Persistence;
 using Mind.Core.Settings;
+using Mind.Core.Sync;
 using Mind.Data;
 using Mind.Data.Ai;
 using Mind.Data.Cloud;
@@ -43,6 +44,7 @@ public sealed partial class MainViewModel
 
     private IReadOnlyDictionary<Guid, PageItemViewModel> _itemsById = new Dictionary<Guid, PageItemViewModel>();
     private CancellationTokenSource? _searchCts;
+    private SyncReport? _shownSyncReport;
     private IReadOnlyList<EmojiGroup>? _emoji;
     private string? _glyphGroup;
     private MarketCategory? _marketCategory;
@@ -108,7 +110,10 @@ public sealed partial class MainViewModel
     private async Task OnSyncStatusChangedAsync()
     {
         SaveStatus = _sync.StatusText;
-        if (_sync.LastReport is not { } report || report.Pulled + report.Changed.Count == 0) return;
+        // Every status (also "Syncing…") comes here; a run's report reloads the tree once, not at each later status.
+        if (_sync.LastReport is not { } report || ReferenceEquals(report, _shownSyncReport)) return;
+        _shownSyncReport = report;
+        if (report.Pulled + report.Changed.Count == 0) return;
         try
         {
             await LoadTreeAsync();
