@@ -215,9 +215,14 @@ public sealed partial class MainViewModel
     {
         try
         {
-            _settings = _settings with { ActiveTab = pageId, OpenTabs = [.. Tabs.Select(t => t.PageId)] };
-            var settings = _settings;
-            await Task.Run(() => AppSettingsStore.Save(_paths.SettingsPath, settings));
+            List<Guid> openTabs = [.. Tabs.Select(t => t.PageId)];
+            // Read afresh: the cloud start-up may have rewritten the workspaces since this window loaded the settings.
+            _settings = await Task.Run(() =>
+            {
+                var settings = AppSettingsStore.Load(_paths.SettingsPath) with { ActiveTab = pageId, OpenTabs = openTabs };
+                AppSettingsStore.Save(_paths.SettingsPath, settings);
+                return settings;
+            });
         }
         catch (Exception ex) { ErrorLog.Record("Settings", ex, "keeping the open tabs"); }
     }
