@@ -1,5 +1,6 @@
 // Stand-in for the cloud's web site (see Program.cs): the sign-in broker for Google, which signs in the one
-// stand-in account it was given at once, and the update check, which answers the version it was given.
+// stand-in account it was given at once, and the update check, which answers the version it was given and an address
+// on this site that names it.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -22,7 +23,10 @@ public sealed partial class Cloud
     {
         app.MapGet("/api/auth", (Delegate)GoogleSignIn);
         app.MapPost("/api/auth", (Delegate)ExchangeSignInCode);
-        app.MapGet("/api/updates", () => Results.Json(new JsonObject { ["version"] = LatestVersion }));
+        app.MapGet("/api/updates", (HttpContext context) => Results.Json(new JsonObject
+        {
+            ["version"] = LatestVersion, ["url"] = $"{context.Request.Scheme}://{context.Request.Host}/downloads/mind-{LatestVersion}",
+        }));
     }
 
     /// <summary>The browser's visit: the account is signed in at once and sent back to the app's loopback address with a one-time code.</summary>

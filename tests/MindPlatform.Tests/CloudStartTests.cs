@@ -117,7 +117,7 @@ public class CloudStartTests(StandIn cloud) : IClassFixture<StandIn>
         var newer = await new UpdateChecker(cloud.Http, cloud.Url.ToString(), new Version(2, 0, 5, 0)).CheckAsync();
         var same = await new UpdateChecker(cloud.Http, cloud.Url.ToString(), new Version(2, 1)).CheckAsync();
 
-        Assert.Equal((new Version(2, 1, 0), true), (newer.Latest, newer.IsNewer));
+        Assert.Equal((new Version(2, 1, 0), true, new Uri(cloud.Url, "downloads/mind-2.1.0").ToString()), (newer.Latest, newer.IsNewer, newer.DownloadUrl));
         Assert.False(same.IsNewer);
     }
 

@@ -87,6 +87,19 @@ public class FileTests
     }
 
     [Fact]
+    public async Task A_two_tone_picture_goes_to_pdf_and_its_icon_comes_back_at_the_largest_size()
+    {
+        using var code = new MagickImage(MagickColors.Black, 128, 128);
+        code.Extent(256, 256, Gravity.Center, MagickColors.White);
+        var png = Take("qr.png", code.ToByteArray(MagickFormat.Png));
+
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(await ConvertAsync(png, "pdf")))
+            Assert.Single(pdf.GetPage(1).GetImages());
+        using var back = new MagickImage(await ConvertAsync(Take("qr.ico", await ConvertAsync(png, "ico")), "png"));
+        Assert.Equal((256u, 256u), (back.Width, back.Height));
+    }
+
+    [Fact]
     public async Task A_wav_goes_to_mp3()
     {
         var mp3 = await ConvertAsync(Take("nota de voz.wav", Wav(1)), "mp3");

@@ -81,15 +81,22 @@ internal static class Converters
 
     private static byte[] Image(FileEntry source, byte[] data, FileFormat target)
     {
-        // An icon has no signature that ImageMagick knows it by, so it is told.
-        using var image = new MagickImage(data, new MagickReadSettings { Format = source.Extension == FileConversions.Ico.Extension ? MagickFormat.Ico : MagickFormat.Unknown });
+        using var image = source.Extension == FileConversions.Ico.Extension ? LargestIcon(data) : new MagickImage(data);
         image.AutoOrient();
         return target.Extension switch
         {
             "ico" => Icon(image),
-            "pdf" => PicturePdf(image.ToByteArray(MagickFormat.Png), image.Width, image.Height),
+            // PdfPig can't read the 1- or 2-bit grey PNG that a two-tone picture would be written as.
+            "pdf" => PicturePdf(image.ToByteArray(MagickFormat.Png32), image.Width, image.Height),
             _ => Encode(image, target),
         };
+    }
+
+    /// <summary>An icon has no signature that ImageMagick knows it by, so it is told; of its sizes, the largest is read.</summary>
+    private static MagickImage LargestIcon(byte[] data)
+    {
+        using var frames = new MagickImageCollection(data, new MagickReadSettings { Format = MagickFormat.Ico });
+        return (MagickImage)frames.MaxBy(frame => frame.Width * frame.Height)!.Clone();
     }
 
     private static byte[] Encode(MagickImage image, FileFormat target)
