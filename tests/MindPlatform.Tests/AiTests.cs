@@ -13,7 +13,7 @@ namespace Mind.Platform.Tests;
 /// <summary>The AI panel's jobs through AiPrompts, AiClient and AiReply against the cloud stand-in.</summary>
 public sealed class AiTests(StandIn standIn) : IClassFixture<StandIn>
 {
-    private const string Page = "# Viaje a Lisboa\n\nReservar el hotel cerca de Alfama.\n\n## Presupuesto\n\nUnos 600 euros por persona.\n\n## Comidas\n\nProbar los pasteles de Belém.";
+    private const string Page = "# Viaje a Lisboa\n\nReservar el hotel cerca de [Alfama](https://alfama.pt).\n\n## Presupuesto\n\nUnos 600 euros por persona.\n\n## Comidas\n\n- Probar los pasteles de **Belém**.\n- Cenar en el Bairro Alto.";
 
     /// <summary>A client as the app joins it, for a fresh account (signed in unless told), with the own key given.</summary>
     private async Task<(AiClient Client, SupabaseSyncRemote Remote)> ClientAsync(Func<string?>? ownKey = null, bool signedIn = true)
@@ -31,20 +31,20 @@ public sealed class AiTests(StandIn standIn) : IClassFixture<StandIn>
     }
 
     [Fact]
-    public async Task RewriteTask_GivesANoteThatReplacesThePage_AndATitleOnlyWhenTheTaskSendsIt()
+    public async Task RewriteTask_SendsThePageAsMarkdown_GivesANoteThatReplacesIt_AndATitleOnlyWhenTheTaskSendsIt()
     {
         var (client, _) = await ClientAsync();
+        var (json, text) = NoteContent.Apply("[]", "", Page, NoteApplyMode.Replace);
 
-        var improved = AiReply.Parse(await AskAsync(client, AiPrompts.ForTask(AiTasks.Improve, "lisboa", Page)));
-        Assert.Equal(NoteApplyMode.Replace, AiPrompts.ApplyMode(AiTasks.Improve));
+        var improved = AiReply.Parse(await AskAsync(client, AiPrompts.ForTask(AiTasks.Improve, "lisboa", NoteContent.Markdown(json))));
         Assert.Equal(Page, improved.Note);
+        Assert.Equal((json, text), NoteContent.Apply(json, text, improved.Note!, NoteApplyMode.Replace));
         Assert.False(string.IsNullOrWhiteSpace(improved.Title));
         Assert.DoesNotContain("<", improved.Chat);
 
         var shortened = AiReply.Parse(await AskAsync(client, AiPrompts.ForTask(AiTasks.Shorten, "lisboa", Page)));
         Assert.Equal(Page, shortened.Note);
         Assert.Null(shortened.Title);
-        Assert.Equal(NoteApplyMode.Append, AiPrompts.ApplyMode(AiTasks.Summarize));
     }
 
     [Fact]

@@ -51,7 +51,8 @@ public class ConnectionTests(StandIn cloud) : IClassFixture<StandIn>
         var db = Path.Combine(Directory.CreateTempSubdirectory("mind-pages").FullName, "pages.db");
         var pages = new PageService(await SqlitePageRepository.OpenAsync(db), TimeProvider.System);
         var page = await pages.CreateAsync(null, title);
-        return (pages, await pages.UpdateContentAsync(page.Id, "[]", text));
+        var (json, plain) = NoteContent.Apply("[]", "", text, Mind.Core.Editor.NoteApplyMode.Replace);
+        return (pages, await pages.UpdateContentAsync(page.Id, json, plain));
     }
 
     [Fact]
@@ -123,20 +124,19 @@ public class ConnectionTests(StandIn cloud) : IClassFixture<StandIn>
     }
 
     [Fact]
-    public async Task Github_issues_fills_the_open_page_with_the_repository_it_names()
+    public async Task Github_issues_fills_the_open_page_with_the_repository_its_link_names()
     {
         var store = await ConnectedAsync("ana");
         var github = new GitHubConnector(cloud.Http, Addresses.Api);
         await github.CreateIssueAsync(store.Get(GitHub.Id)!.AccessToken!, new GitHubRepo("mind", "notas"), "Falla la búsqueda", "");
-        var (pages, page) = await PageAsync("Pendientes", "Del repositorio https://github.com/mind/notas");
+        var (pages, page) = await PageAsync("Pendientes", "Del repositorio [notas](https://github.com/mind/notas).");
 
         var message = await new ConnectionActions(store, github, pages).RunAsync("github.issues", page.Id);
 
-        var filled = (await pages.GetAsync(page.Id))!;
+        var blocks = JsonNode.Parse((await pages.GetAsync(page.Id))!.ContentJson)!.AsArray();
         Assert.Equal("Issues abiertos de mind/notas en la página: 1.", message);
-        Assert.Contains("Falla la búsqueda](", filled.ContentText);
-        Assert.Contains(JsonNode.Parse(filled.ContentJson)!.AsArray(),
-            block => ((string?)block!["content"]!.AsArray().FirstOrDefault()?["text"])?.Contains("Falla la búsqueda](") == true);
+        Assert.Equal(["paragraph", "heading", "checkListItem"], blocks.Select(block => (string?)block!["type"]));
+        Assert.Equal("link", (string?)blocks[2]!["content"]![0]!["type"]);
     }
 
     [Fact]

@@ -36,7 +36,6 @@ public partial class App : Application
             var credentials = new CredentialStore(paths.CredentialsPath);
             var sessions = new SessionManager(new SupabaseAuthClient(http, cloud.Database, clock), credentials, clock);
             var cloudHttp = new CloudHttp(sessions);
-            if (credentials.LoadCredential() is { } saved) cloudHttp.Apply(saved);
             var remote = new SupabaseSyncRemote(http, cloud.Database, sessions);
             var sync = new SyncCoordinator(repository, remote, sessions, workspace.Id, clock);
             var connectionStore = new ConnectionStore(paths.ConnectionsPath);

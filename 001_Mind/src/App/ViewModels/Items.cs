@@ -64,7 +64,7 @@ public sealed record GlyphViewModel(string Text, string Icon);
 
 public sealed record GlyphGroupViewModel(string Name, int Count);
 
-public sealed record MarketItemViewModel(string Id, string Name, string Tagline, string Icon, string Color, bool IsPro);
+public sealed record MarketItemViewModel(string Id, string Name, string Tagline);
 
 public sealed record MarketCategoryViewModel(MarketCategory? Category, string Label, string Icon, int Count);
 
@@ -90,8 +90,13 @@ public sealed partial class AiMessageViewModel : ObservableObject
     /// <summary>The reply as the model sent it, tags included; the bubble shows it rendered.</summary>
     public string Raw { get; set; } = "";
 
-    /// <summary>How the task suggests applying the note (Rewrite replaces, Add appends).</summary>
-    public NoteApplyMode Mode { get; set; } = NoteApplyMode.Append;
+    /// <summary>The proposed title and the proposed pages come as bubbles of their own.</summary>
+    public bool IsTitle => Role == "title";
+    public bool IsPages => Role == "pages";
+
+    /// <summary>Set on an assistant reply that came whole; only such a reply can be written into the page.</summary>
+    [ObservableProperty]
+    public partial bool IsReply { get; set; }
 
     [ObservableProperty]
     public partial string Text { get; set; } = "";
@@ -148,7 +153,7 @@ public sealed record ConvertTargetViewModel(string Format, string Label);
 /// <summary>A family of targets (a FileGroup); Extension is the one that picks it.</summary>
 public sealed record ConvertFamilyViewModel(string Label, string Extension, IReadOnlyList<ConvertTargetViewModel> Targets);
 
-public sealed record RecentConversionViewModel(string Name, string Path, DateTimeOffset At);
+public sealed record RecentConversionViewModel(string Name, string Path);
 
 /// <summary>The Files section's recent and pending conversions.</summary>
 public sealed class ConvertViewModel(TransformPipeline pipeline)
@@ -162,7 +167,7 @@ public sealed class ConvertViewModel(TransformPipeline pipeline)
         ct.ThrowIfCancellationRequested();
         Recent.Clear();
         foreach (var r in recent)
-            Recent.Add(new RecentConversionViewModel($"{r.SourceName} → {System.IO.Path.GetFileName(r.OutputPath)}", r.OutputPath, r.At));
+            Recent.Add(new RecentConversionViewModel($"{r.SourceName} → {System.IO.Path.GetFileName(r.OutputPath)}", r.OutputPath));
     }
 
     /// <summary>Opens the converted file; one that is gone leaves the list.</summary>

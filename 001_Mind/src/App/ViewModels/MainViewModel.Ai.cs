@@ -20,7 +20,6 @@ public sealed partial class MainViewModel
     private CancellationTokenSource? _aiCts;
     private string _aiSessionTool = "";
     private bool _autoTitleSuggested;
-    private AiMessageViewModel? _aiStreaming;
 
     public ObservableCollection<AiMessageViewModel> AiMessages => _aiMessages;
     public ObservableCollection<FloaterViewModel> Floaters { get; } = [];
@@ -54,7 +53,7 @@ public sealed partial class MainViewModel
             catch (Exception ex) { ErrorLog.Record("AI", ex, "loading the conversation"); }
             _aiMessages.Add(new AiMessageViewModel { Role = "assistant", Text = WelcomeMessage() });
             foreach (var turn in _aiHistory)
-                _aiMessages.Add(new AiMessageViewModel { Role = turn.Role, Raw = turn.Text, Text = RenderAiMarkdown(turn.Text) });
+                _aiMessages.Add(new AiMessageViewModel { Role = turn.Role, Raw = turn.Text, Text = RenderAiMarkdown(turn.Text), IsReply = turn.Role == AiTurn.Assistant });
         }
         await LoadAiQuotaAsync();
     }
@@ -67,7 +66,7 @@ public sealed partial class MainViewModel
     {
         if (text.Length == 0) return;
         _aiMessages.Add(new AiMessageViewModel { Role = AiTurn.User, Text = text });
-        var raw = await StreamReplyAsync(AiPrompts.ForChat([.. _aiHistory], text), mode == AiMode.CloudOnly, NoteApplyMode.Append);
+        var raw = await StreamReplyAsync(AiPrompts.ForChat([.. _aiHistory], text), mode == AiMode.CloudOnly);
         if (raw is null) return;
         _aiHistory.Add(new AiTurn(AiTurn.User, text));
         _aiHistory.Add(new AiTurn(AiTurn.Assistant, raw));
@@ -84,7 +83,7 @@ public sealed partial class MainViewModel
         if (page is null) return;
         _aiSessionTool = task.Id;
         _aiMessages.Add(new AiMessageViewModel { Role = AiTurn.User, Text = task.Label });
-        var raw = await StreamReplyAsync(AiPrompts.ForTask(task, page.Title, page.ContentText), cloudOnly, AiPrompts.ApplyMode(task));
+        var raw = await StreamReplyAsync(AiPrompts.ForTask(task, page.Title, NoteContent.Markdown(page.ContentJson)), cloudOnly);
         if (raw is null) return;
         var reply = AiReply.Parse(raw);
         _autoTitleSuggested = task.IncludeTitle && reply.Title is { Length: > 0 };
@@ -100,12 +99,12 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>Streams one reply into a new bubble; null when it was stopped or failed (the bubble says why).</summary>
-    private async Task<string?> StreamReplyAsync(AiRequest request, bool cloudOnly, NoteApplyMode mode)
+    private async Task<string?> StreamReplyAsync(AiRequest request, bool cloudOnly)
     {
         _aiCts?.Cancel();
         var cts = _aiCts = new CancellationTokenSource();
         SendAiCommand.NotifyCanExecuteChanged();
-        var bubble = _aiStreaming = new AiMessageViewModel { Role = AiTurn.Assistant, Mode = mode, IsStreaming = true };
+        var bubble = new AiMessageViewModel { Role = AiTurn.Assistant, IsStreaming = true };
         _aiMessages.Add(bubble);
         var text = new StringBuilder();
         try
@@ -116,9 +115,10 @@ public sealed partial class MainViewModel
                 bubble.Raw = text.ToString();
                 bubble.Text = RenderAiMarkdown(bubble.Raw);
             }
+            bubble.IsReply = true;
             return bubble.Raw;
         }
-        catch (OperationCanceledException) { return null; }
+        catch (OperationCanceledException) { bubble.Text += bubble.Text.Length == 0 ? "(stopped)" : "\n\n(stopped)"; return null; }
         catch (AiException ex) { bubble.Text = ex.Message; return null; }
         catch (Exception ex)
         {
@@ -129,18 +129,17 @@ public sealed partial class MainViewModel
         finally
         {
             bubble.IsStreaming = false;
-            if (ReferenceEquals(_aiCts, cts)) { _aiCts = null; _aiStreaming = null; }
+            if (ReferenceEquals(_aiCts, cts)) _aiCts = null;
             cts.Dispose();
             SendAiCommand.NotifyCanExecuteChanged();
             _ = LoadAiQuotaAsync();
         }
     }
 
-    /// <summary>Stops the reply; the bubble keeps what came and says it was stopped.</summary>
+    /// <summary>Stops the reply; the bubble keeps what came and says it was stopped (StreamReplyAsync).</summary>
     private void StopStreamingAssistant()
     {
         _aiCts?.Cancel();
-        if (_aiStreaming is { } bubble) bubble.Text += bubble.Text.Length == 0 ? "(stopped)" : "\n\n(stopped)";
     }
 
     private async Task SaveAiConversationAsync()

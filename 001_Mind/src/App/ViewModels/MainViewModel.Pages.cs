@@ -22,6 +22,7 @@ public sealed partial class MainViewModel
 {
     private readonly AppPaths _paths;
     private AppSettings _settings;
+    private readonly SemaphoreSlim _settingsGate = new(1, 1);
     private readonly CloudAddresses _isolatedWorkspaceSource;
     private readonly SqlitePageRepository _repository;
     private readonly PageService _pages;
@@ -178,10 +179,12 @@ public sealed partial class MainViewModel
         if (tab is null) return;
         var index = Tabs.IndexOf(tab);
         Tabs.Remove(tab);
-        if (ActiveTab == tab) ActiveTab = Tabs.Count == 0 ? null : Tabs[Math.Min(index, Tabs.Count - 1)];
+        var wasActive = ActiveTab == tab;
+        if (wasActive) ActiveTab = Tabs.Count == 0 ? null : Tabs[Math.Min(index, Tabs.Count - 1)];
         OnPropertyChanged(nameof(Title));
         _ = ShowActivePageAsync();
-        _ = PublishActivePageAsync(ActiveTab?.PageId);
+        // A new active tab has already been kept by OnActiveTabChanged.
+        if (!wasActive || ActiveTab is null) _ = PublishActivePageAsync(ActiveTab?.PageId);
     }
 
     [RelayCommand]
@@ -213,6 +216,8 @@ public sealed partial class MainViewModel
     /// <summary>Keeps the active tab and the open tabs in the settings; it never throws, as nobody awaits it.</summary>
     private async Task PublishActivePageAsync(Guid? pageId)
     {
+        // One save at a time: two at once could read the other's half-written file as the defaults.
+        await _settingsGate.WaitAsync();
         try
         {
             List<Guid> openTabs = [.. Tabs.Select(t => t.PageId)];
@@ -225,6 +230,7 @@ public sealed partial class MainViewModel
             });
         }
         catch (Exception ex) { ErrorLog.Record("Settings", ex, "keeping the open tabs"); }
+        finally { _settingsGate.Release(); }
     }
 
     /// <summary>Each call cancels the search before it, so only the newest query fills the results.</summary>
@@ -276,7 +282,7 @@ public sealed partial class MainViewModel
             foreach (var cp in group.CodePoints.Where(cp => EmojiBlocks.Matches(cp, group.Block, GlyphQuery)))
                 Glyphs.Add(new GlyphViewModel(char.ConvertFromUtf32(cp), EmojiBlocks.IconId(cp)));
         GlyphsLeft = Glyphs.Count;
-        GlyphEmptyText = Emoji.Count == 0 ? "No emojis on this computer." : $"No emoji matches \"{GlyphQuery.Trim()}\".";
+        GlyphEmptyText = Glyphs.Count > 0 ? "" : Emoji.Count == 0 ? "No emojis on this computer." : $"No emoji matches \"{GlyphQuery.Trim()}\".";
     }
 
     partial void OnIsIconPickerOpenChanged(bool oldValue, bool newValue)
@@ -320,10 +326,7 @@ public sealed partial class MainViewModel
     {
         MarketItems.Clear();
         foreach (var item in MarketCatalog.Search(_marketCategory, MarketQuery))
-        {
-            var look = MarketIcons.For(item.Id, item.Category);
-            MarketItems.Add(new MarketItemViewModel(item.Id, item.Name, item.Tagline, look.Icon, look.Color, item.IsPro));
-        }
+            MarketItems.Add(new MarketItemViewModel(item.Id, item.Name, item.Tagline));
         var total = MarketItems.Count + ShownConnections().Count();
         MarketSummary = total == 1 ? "1 item" : $"{total} items";
         MarketEmptyText = total > 0 ? "" : MarketQuery.Trim().Length > 0 ? $"Nothing matches \"{MarketQuery.Trim()}\"." : "Nothing has been shared yet.";

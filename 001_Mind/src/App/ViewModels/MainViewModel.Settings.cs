@@ -18,7 +18,6 @@ public sealed partial class MainViewModel
     private IReadOnlyList<TeamMemberRow> _teamMembers = [];
 
     public IReadOnlyList<SettingsSectionViewModel> SettingsSections { get; }
-    public TeamsPage[] TeamsPages => Enum.GetValues<TeamsPage>();
     public ObservableCollection<TeamTaskViewModel> Board { get; } = [];
     public ObservableCollection<PersonViewModel> TeamMembers { get; } = [];
 

@@ -1,5 +1,4 @@
 using Mind.Core.Ai;
-using Mind.Core.Editor;
 using Mind.Data.Ai;
 
 namespace Mind.Ai;
@@ -32,8 +31,4 @@ public static class AiPrompts
     /// <summary>Un mensaje libre: la conversación hasta ahora y, al final, el mensaje.</summary>
     public static AiRequest ForChat(IReadOnlyList<AiTurn> history, string message) =>
         new(Rules, [.. history, new AiTurn(AiTurn.User, message)]);
-
-    /// <summary>Cómo entra la nota de una tarea en la página: Rewrite la sustituye, Add la pone al final.</summary>
-    public static NoteApplyMode ApplyMode(AiTask task) =>
-        task.Scope == AiTaskScope.Rewrite ? NoteApplyMode.Replace : NoteApplyMode.Append;
 }

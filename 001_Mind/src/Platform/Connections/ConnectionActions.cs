@@ -1,6 +1,6 @@
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Mind.Core.Connections;
+using Mind.Core.Editor;
 using Mind.Core.Pages;
 using Mind.Data.Connections;
 
@@ -32,39 +32,22 @@ public sealed partial class ConnectionActions(ConnectionStore store, GitHubConne
         var pulls = key == "github.pulls";
         var items = await github.OpenItemsAsync(token, repo, pulls, ct);
         var markdown = GitHubConnector.ToMarkdown(repo, items, pulls);
-        await pages.UpdateContentAsync(page.Id, AppendParagraphs(page.ContentJson, markdown),
-            page.ContentText.Length == 0 ? markdown : $"{page.ContentText.TrimEnd('\n')}\n\n{markdown}", ct);
+        var (json, text) = NoteContent.Apply(page.ContentJson, page.ContentText, markdown, NoteApplyMode.Append);
+        await pages.UpdateContentAsync(page.Id, json, text, ct);
         return $"{(pulls ? "Pull requests" : "Issues")} abiertos de {repo} en la página: {items.Count}.";
     }
 
     /// <summary>A GitHub address anywhere in the title or the body first, else a line that is only owner/name.</summary>
     private static GitHubRepo? RepositoryOf(Page page)
     {
-        var text = $"{page.Title}\n{page.ContentText}";
+        var text = $"{page.Title}\n{NoteContent.Markdown(page.ContentJson)}";
         var match = Address().Match(text) is { Success: true } address ? address : OwnerAndName().Match(text);
         return match.Success ? GitHubRepo.Parse(match.Value) : null;
     }
 
-    [GeneratedRegex(@"(?:https?://)?(?:www\.)?github\.com/[\w.-]+/[\w.-]+", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?:https?://)?(?:www\.)?github\.com/[\w.-]+/[\w.-]*[\w-]", RegexOptions.IgnoreCase)]
     private static partial Regex Address();
 
     [GeneratedRegex(@"^[ \t]*[\w.-]+/[\w.-]+[ \t]*$", RegexOptions.Multiline)]
     private static partial Regex OwnerAndName();
-
-    /// <summary>The editor's blocks with one paragraph more per line of the Markdown.</summary>
-    private static string AppendParagraphs(string contentJson, string markdown)
-    {
-        var blocks = JsonNode.Parse(contentJson) as JsonArray
-            ?? throw new InvalidOperationException("El contenido de la página no es una lista de bloques.");
-        foreach (var line in markdown.TrimEnd('\n').ReplaceLineEndings("\n").Split('\n'))
-        {
-            blocks.Add(new JsonObject
-            {
-                ["type"] = "paragraph",
-                ["content"] = line.Length == 0 ? new JsonArray() : new JsonArray(new JsonObject { ["type"] = "text", ["text"] = line }),
-            });
-        }
-
-        return blocks.ToJsonString();
-    }
 }

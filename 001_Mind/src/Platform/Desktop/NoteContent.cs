@@ -61,6 +61,49 @@ public static class NoteContent
         return (blocks, string.Join("\n", lines));
     }
 
+    /// <summary>The page's blocks as Markdown: the inverse of Blocks, for the blocks and styles that it writes.</summary>
+    public static string Markdown(string contentJson)
+    {
+        var parts = new List<string>();
+        var (previous, number) = ("", 0);
+        foreach (var block in TryParse(contentJson).OfType<JsonObject>())
+        {
+            var type = (string?)block["type"] ?? "";
+            var props = block["props"] as JsonObject;
+            var text = Markdown(block["content"] as JsonArray);
+            number = type == "numberedListItem" ? number + 1 : 0;
+            var line = type switch
+            {
+                "heading" => $"{new string('#', Math.Clamp((int?)props?["level"] ?? 1, 1, 6))} {text}",
+                "quote" => "> " + text.Replace("\n", "\n> "),
+                "codeBlock" => $"```{((string?)props?["language"] is { } language and not "text" ? language : "")}\n{string.Concat((block["content"] as JsonArray ?? []).Select(run => (string?)run?["text"]))}\n```",
+                "bulletListItem" => "- " + text,
+                "numberedListItem" => $"{number}. {text}",
+                "checkListItem" => $"- [{((bool?)props?["checked"] == true ? "x" : " ")}] {text}",
+                _ => text,
+            };
+            // Items of one list go line after line; every other block is set apart by a blank line.
+            parts.Add(parts.Count == 0 ? line : (type == previous && type.EndsWith("ListItem") ? "\n" : "\n\n") + line);
+            previous = type;
+        }
+        return string.Concat(parts);
+    }
+
+    private static string Markdown(JsonArray? content) => string.Concat((content ?? []).OfType<JsonObject>().Select(run =>
+        (string?)run["type"] == "link" ? $"[{Markdown(run["content"] as JsonArray)}]({run["href"]})" : Styled(run)));
+
+    private static string Styled(JsonObject run)
+    {
+        var text = (string?)run["text"] ?? "";
+        var styles = run["styles"] as JsonObject;
+        bool Has(string style) => (bool?)styles?[style] == true;
+        if (text.Length == 0) return text;
+        if (Has("code")) text = $"`{text}`";
+        if (Has("strike")) text = $"~~{text}~~";
+        if (Has("italic")) text = $"*{text}*";
+        return Has("bold") ? $"**{text}**" : text;
+    }
+
     private static JsonArray Inline(string text)
     {
         var content = new JsonArray();

@@ -41,13 +41,9 @@ public sealed class FileCatalog(AppPaths paths)
         lock (_entries)
         {
             _clipboard = [.. ids.Where(_entries.ContainsKey).Select(id => _entries[id])];
-            IsCut = cut;
         }
     }
 
     /// <summary>Lo que hay en el portapapeles, en el orden en que se eligió.</summary>
     public IReadOnlyList<FileEntry> Clipboard => _clipboard;
-
-    /// <summary>Si lo del portapapeles se cortó en vez de copiarse.</summary>
-    public bool IsCut { get; private set; }
 }
