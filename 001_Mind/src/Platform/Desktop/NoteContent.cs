@@ -1,6 +1,8 @@
+using System.Text;
 using System.Text.Json.Nodes;
 using Mind.Core.Editor;
 using Mind.Core.Export;
+using Mind.Core.Files.Documents;
 
 namespace Mind.Platform;
 
@@ -64,44 +66,49 @@ public static class NoteContent
     /// <summary>The page's blocks as Markdown: the inverse of Blocks, for the blocks and styles that it writes.</summary>
     public static string Markdown(string contentJson)
     {
-        var parts = new List<string>();
+        var markdown = new StringBuilder();
         var (previous, number) = ("", 0);
         foreach (var block in TryParse(contentJson).OfType<JsonObject>())
         {
             var type = (string?)block["type"] ?? "";
             var props = block["props"] as JsonObject;
-            var text = Markdown(block["content"] as JsonArray);
+            var content = block["content"] as JsonArray ?? [];
+            var text = Markdown(content);
             number = type == "numberedListItem" ? number + 1 : 0;
-            var line = type switch
+            // Items of one list go line after line; every other block is set apart by a blank line.
+            if (markdown.Length > 0) markdown.Append(type == previous && type.EndsWith("ListItem") ? "\n" : "\n\n");
+            markdown.Append(type switch
             {
                 "heading" => $"{new string('#', Math.Clamp((int?)props?["level"] ?? 1, 1, 6))} {text}",
                 "quote" => "> " + text.Replace("\n", "\n> "),
-                "codeBlock" => $"```{((string?)props?["language"] is { } language and not "text" ? language : "")}\n{string.Concat((block["content"] as JsonArray ?? []).Select(run => (string?)run?["text"]))}\n```",
+                "codeBlock" => $"```{((string?)props?["language"] is { } language and not "text" ? language : "")}\n{string.Concat(content.Select(run => (string?)run?["text"]))}\n```",
                 "bulletListItem" => "- " + text,
                 "numberedListItem" => $"{number}. {text}",
                 "checkListItem" => $"- [{((bool?)props?["checked"] == true ? "x" : " ")}] {text}",
                 _ => text,
-            };
-            // Items of one list go line after line; every other block is set apart by a blank line.
-            parts.Add(parts.Count == 0 ? line : (type == previous && type.EndsWith("ListItem") ? "\n" : "\n\n") + line);
+            });
             previous = type;
         }
-        return string.Concat(parts);
+        return markdown.ToString();
     }
 
-    private static string Markdown(JsonArray? content) => string.Concat((content ?? []).OfType<JsonObject>().Select(run =>
-        (string?)run["type"] == "link" ? $"[{Markdown(run["content"] as JsonArray)}]({run["href"]})" : Styled(run)));
-
-    private static string Styled(JsonObject run)
+    /// <summary>A block's runs through the core's InlineMarkdown; code and strike marks go in with the text.</summary>
+    private static string Markdown(JsonArray content)
     {
-        var text = (string?)run["text"] ?? "";
-        var styles = run["styles"] as JsonObject;
-        bool Has(string style) => (bool?)styles?[style] == true;
-        if (text.Length == 0) return text;
-        if (Has("code")) text = $"`{text}`";
-        if (Has("strike")) text = $"~~{text}~~";
-        if (Has("italic")) text = $"*{text}*";
-        return Has("bold") ? $"**{text}**" : text;
+        var markdown = new InlineMarkdown();
+        foreach (var run in content.OfType<JsonObject>())
+        {
+            var href = (string?)run["type"] == "link" ? (string?)run["href"] : null;
+            foreach (var piece in href is null ? [run] : (run["content"] as JsonArray ?? []).OfType<JsonObject>())
+            {
+                var text = (string?)piece["text"] ?? "";
+                bool Has(string style) => (bool?)piece["styles"]?[style] == true;
+                if (text.Length > 0 && Has("code")) text = $"`{text}`";
+                if (text.Length > 0 && Has("strike")) text = $"~~{text}~~";
+                markdown.Add(text, Has("bold"), Has("italic"), href);
+            }
+        }
+        return markdown.ToString();
     }
 
     private static JsonArray Inline(string text)
