@@ -65,6 +65,8 @@ public class DocumentTests
     {
         var rtf = DocumentConversions.Read("carta.rtf", Encoding.ASCII.GetBytes(@"{\rtf1\ansi{\b Hola} mundo\par}"));
         Assert.Equal(new MarkdownDocument("carta", "**Hola** mundo"), rtf);
+        var link = DocumentConversions.Read("l.rtf", Encoding.ASCII.GetBytes(@"{\rtf1\ansi{\field{\*\fldinst HYPERLINK ""https://example.com/caf\'e9s""}{\fldrslt caf\'e9s}}\par}"));
+        Assert.Equal("[cafés](https://example.com/cafés)", link.Markdown);
 
         var odt = DocumentConversions.Read("acta.odt", Zip.Of(("content.xml", """
             <office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0"

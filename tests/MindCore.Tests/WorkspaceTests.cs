@@ -75,5 +75,9 @@ public class WorkspaceTests
         var (afterRemove, _) = Workspaces.Remove(uploaded, local.Id);
         var tombstone = WorkspaceSync.Plan(afterRemove, [renamedThere, fromOther, new RemoteWorkspace(local.Id, "Local", null)], Now);
         Assert.Equal([new RemoteWorkspace(local.Id, "Local", Now)], tombstone.ToCreateOnServer);
+
+        var empty = WorkspaceSync.Plan(new AppSettings(), [deletedThere], Now);
+        Assert.Empty(empty.Merged.Workspaces);
+        Assert.Null(empty.Merged.ActiveWorkspaceId);
     }
 }

@@ -85,7 +85,7 @@ public static class Workspaces
     }
 
     /// <summary>
-    /// Borra el espacio, cierra las pestañas y lo apunta entre los borrados.
+    /// Borra el espacio, cierra las pestañas si era el activo y lo apunta entre los borrados.
     /// </summary>
     public static (AppSettings Settings, WorkspaceInfo Removed) Remove(AppSettings settings, Guid id)
     {
@@ -102,8 +102,8 @@ public static class Workspaces
         {
             Workspaces = left,
             ActiveWorkspaceId = active,
-            OpenTabs = Array.Empty<Guid>(),
-            ActiveTab = null,
+            OpenTabs = active == settings.ActiveWorkspaceId ? settings.OpenTabs : Array.Empty<Guid>(),
+            ActiveTab = active == settings.ActiveWorkspaceId ? settings.ActiveTab : null,
             PendingWorkspaceIds = settings.PendingWorkspaceIds.Where(p => p != id).ToList(),
             RemovedWorkspaceIds = settings.RemovedWorkspaceIds.Append(id).Distinct().ToList(),
         };

@@ -97,10 +97,10 @@ public static class WorkspaceSync
         }
 
         // If the previously active notebook is gone, the first one in the merged list becomes
-        // active.
+        // active; an empty list leaves none.
         Guid? active = local.Any(w => w.Id == settings.ActiveWorkspaceId)
             ? settings.ActiveWorkspaceId
-            : local[0].Id;
+            : local.FirstOrDefault()?.Id;
         AppSettings merged = settings with
         {
             Workspaces = local,

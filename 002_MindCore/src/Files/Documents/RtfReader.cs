@@ -439,6 +439,7 @@ public static partial class RtfReader
                 return;
             }
 
+            FlushBytes();
             if (_state.FieldInstruction)
             {
                 _fieldInstruction.Append(text);
@@ -450,7 +451,6 @@ public static partial class RtfReader
                 return;
             }
 
-            FlushBytes();
             _paragraph.Add(text, _state.Bold, _state.Italic, _state.Href);
         }
 

@@ -67,11 +67,21 @@ public static class OdsReader
     /// <summary>Los párrafos <c>&lt;text:p&gt;</c> de la celda; si no los hay, su atributo <c>office:value</c>.</summary>
     private static string CellText(XElement cell)
     {
-        List<string> paragraphs = [.. cell.Elements(Text + "p").Select(p => p.Value)];
+        List<string> paragraphs = [.. cell.Elements(Text + "p").Select(ParagraphText)];
         // Several paragraphs join with newlines; with none, the raw office:value is used, else an
         // empty string.
         return paragraphs.Count > 0 ? string.Join("\n", paragraphs) : cell.Attribute(Office + "value")?.Value ?? string.Empty;
     }
+
+    /// <summary>El texto del párrafo, con los espacios, tabuladores y saltos que el formato guarda como elementos.</summary>
+    private static string ParagraphText(XElement paragraph) => string.Concat(paragraph.DescendantNodes().Select(node => node switch
+    {
+        XText text => text.Value,
+        XElement s when s.Name == Text + "s" => new string(' ', int.TryParse(s.Attribute(Text + "c")?.Value, out int count) ? Math.Max(count, 1) : 1),
+        XElement tab when tab.Name == Text + "tab" => "\t",
+        XElement br when br.Name == Text + "line-break" => "\n",
+        _ => string.Empty,
+    }));
 
     private static int Repeat(XElement element, XName attribute)
     {
