@@ -181,11 +181,12 @@ public sealed partial class Cloud(string apiKey)
         var query = context.Request.Query;
         var workspace = Filter(query["workspace_id"], "eq.");
         var after = Filter(query["server_updated_at"], "gt.") is { } since ? DateTimeOffset.Parse(since) : DateTimeOffset.MinValue;
+        var at = Filter(query["server_updated_at"], "eq.") is { } stamp ? DateTimeOffset.Parse(stamp) : (DateTimeOffset?)null;
         var limit = int.TryParse(query["limit"], out var n) ? n : int.MaxValue;
         lock (_gate)
         {
             var user = CurrentUser(context)!.Id;
-            var rows = _pages.Where(p => p.Key.User == user && (workspace is null || p.Value.Row["workspace_id"]?.ToString() == workspace) && p.Value.Stamp > after)
+            var rows = _pages.Where(p => p.Key.User == user && (workspace is null || p.Value.Row["workspace_id"]?.ToString() == workspace) && p.Value.Stamp > after && (at is null || p.Value.Stamp == at))
                 .OrderBy(p => p.Value.Stamp).Take(limit).Select(p => p.Value.Row.DeepClone());
             return Results.Json(new JsonArray([.. rows]));
         }
@@ -201,7 +202,10 @@ public sealed partial class Cloud(string apiKey)
             switch (name)
             {
                 case "mind_push_pages":
-                    return Results.Json(new JsonArray([.. (body["pages"] as JsonArray ?? []).OfType<JsonObject>().Select(page => PushPage(user, page))]));
+                    // One push is one transaction, and a database stamps all of its rows with the same time.
+                    var now = DateTimeOffset.UtcNow;
+                    _lastStamp = now = now > _lastStamp ? now : _lastStamp.AddTicks(1);
+                    return Results.Json(new JsonArray([.. (body["pages"] as JsonArray ?? []).OfType<JsonObject>().Select(page => PushPage(user, page, now))]));
                 case "mind_ai_record":
                     _aiUsed[user] = _aiUsed.GetValueOrDefault(user) + Math.Max(0, (int?)body["p_tokens"] ?? 0);
                     return Results.Json(Quota(user));
@@ -219,15 +223,12 @@ public sealed partial class Cloud(string apiKey)
     }
 
     /// <summary>A page is taken when it was changed from the version stored here (0 for a new page).</summary>
-    private JsonObject PushPage(Guid user, JsonObject page)
+    private JsonObject PushPage(Guid user, JsonObject page, DateTimeOffset stamp)
     {
         var id = Guid.Parse((string)page["id"]!);
         var stored = _pages.TryGetValue((user, id), out var current) ? (long)current.Row["version"]! : 0;
         if ((long?)page["base_version"] != stored) return new JsonObject { ["id"] = id, ["status"] = "conflict" };
 
-        // server_updated_at is unique and increasing, so a pull cursor never skips a row.
-        var stamp = DateTimeOffset.UtcNow;
-        _lastStamp = stamp = stamp > _lastStamp ? stamp : _lastStamp.AddTicks(1);
         var row = (JsonObject)page.DeepClone();
         row.Remove("base_version");
         row["server_updated_at"] = stamp.UtcDateTime.ToString("O");
@@ -284,11 +285,12 @@ public sealed partial class Cloud(string apiKey)
     {
         var state = context.Request.Query["state"].FirstOrDefault() ?? "open";
         var perPage = int.TryParse(context.Request.Query["per_page"], out var n) ? Math.Clamp(n, 1, 100) : 30;
+        var page = int.TryParse(context.Request.Query["page"], out var p) ? Math.Max(p, 1) : 1;
         lock (_gate)
         {
             if (GitHubLogin(context) is null) return BadCredentials();
             var items = _issues.GetValueOrDefault($"{owner}/{repo}".ToLowerInvariant()) ?? [];
-            return Results.Json(new JsonArray([.. items.Where(i => state == "all" || (string?)i["state"] == state).Reverse().Take(perPage).Select(i => i.DeepClone())]));
+            return Results.Json(new JsonArray([.. items.Where(i => state == "all" || (string?)i["state"] == state).Reverse().Skip((page - 1) * perPage).Take(perPage).Select(i => i.DeepClone())]));
         }
     }
 

@@ -29,8 +29,9 @@ public class CloudTests(StandIn cloud) : IClassFixture<StandIn>
         var desktop = await DeviceAsync("sync@mind.test");
 
         var page = await laptop.Pages.CreateAsync(null, "Plan");
+        await laptop.Sync.SyncAsync(workspace);
         for (var i = 0; i < 150; i++) await laptop.Pages.CreateAsync(page.Id, $"Hija {i}");
-        Assert.Equal(151, (await laptop.Sync.SyncAsync(workspace)).Pushed);
+        Assert.Equal(150, (await laptop.Sync.SyncAsync(workspace)).Pushed);
 
         var pulled = await desktop.Sync.SyncAsync(workspace);
         Assert.Equal(151, pulled.Pulled);

@@ -94,21 +94,25 @@ public class ConnectionTests(StandIn cloud) : IClassFixture<StandIn>
         Assert.Equal("mind/notas", repo.ToString());
 
         var url = await github.CreateIssueAsync(token, repo, "Bug en la búsqueda", "No encuentra tildes.");
-        using var pull = new HttpRequestMessage(HttpMethod.Post, new Uri(cloud.Url, "github/repos/mind/notas/pulls"))
+        // The newest 30 open items are all pull requests, so the issue is on GitHub's second page.
+        for (var i = 0; i < 30; i++)
         {
-            Content = JsonContent.Create(new { title = "Arreglo", head = "fix", @base = "main", labels = new[] { "bug" } }),
-        };
-        pull.Headers.Authorization = new("Bearer", token);
-        (await cloud.Http.SendAsync(pull)).EnsureSuccessStatusCode();
+            using var pull = new HttpRequestMessage(HttpMethod.Post, new Uri(cloud.Url, "github/repos/mind/notas/pulls"))
+            {
+                Content = JsonContent.Create(new { title = "Arreglo", head = "fix", @base = "main", labels = new[] { "bug" } }),
+            };
+            pull.Headers.Authorization = new("Bearer", token);
+            (await cloud.Http.SendAsync(pull)).EnsureSuccessStatusCode();
+        }
 
         var issues = await github.OpenItemsAsync(token, repo, pullRequests: false);
         var issue = Assert.Single(issues);
         Assert.Equal((1, "Bug en la búsqueda", "ana", url, false), (issue.Number, issue.Title, issue.Author, issue.Url, issue.IsPullRequest));
         Assert.Empty(issue.Labels);
         var pulls = await github.OpenItemsAsync(token, repo, pullRequests: true);
-        Assert.True(Assert.Single(pulls).IsPullRequest);
-        Assert.Equal($"## Pull requests abiertos · mind/notas\n\n- [ ] [#2 Arreglo]({pulls[0].Url}) · ana · bug\n",
-            GitHubConnector.ToMarkdown(repo, pulls, pullRequests: true).ReplaceLineEndings("\n"));
+        Assert.Equal(30, pulls.Count(p => p.IsPullRequest));
+        Assert.Equal($"## Pull requests abiertos · mind/notas\n\n- [ ] [#31 Arreglo]({pulls[0].Url}) · ana · bug\n",
+            GitHubConnector.ToMarkdown(repo, [pulls[0]], pullRequests: true).ReplaceLineEndings("\n"));
         Assert.Equal("ana", await github.WhoAmIAsync(token));
 
         Assert.Equal("GitHub rechazó el acceso. Vuelve a conectar la cuenta.",

@@ -74,7 +74,18 @@ public sealed partial class SupabaseSyncRemote : ISyncRemote
         }
 
         using JsonDocument doc = await SendJsonAsync(HttpMethod.Get, url, null, ct);
-        return doc.RootElement.EnumerateArray().Select(ReadPage).ToList();
+        List<RemotePage> pages = doc.RootElement.EnumerateArray().Select(ReadPage).ToList();
+        // A push stamps all its rows with one time, so a full batch may stop partway through its
+        // last timestamp. The rest of that timestamp comes too, or the next pull, after it, would skip it.
+        if (pages.Count > 0 && pages.Count == limit)
+        {
+            DateTimeOffset last = pages[^1].ServerUpdatedAt;
+            using JsonDocument tied = await SendJsonAsync(HttpMethod.Get,
+                $"rest/v1/mind_pages?select={PageColumns}&workspace_id=eq.{workspaceId}&server_updated_at=eq."
+                + Uri.EscapeDataString(last.UtcDateTime.ToString("O", CultureInfo.InvariantCulture)), null, ct);
+            pages = [.. pages.Where(p => p.ServerUpdatedAt != last), .. tied.RootElement.EnumerateArray().Select(ReadPage)];
+        }
+        return pages;
     }
 
     public async Task<IReadOnlyList<PushResult>> PushPagesAsync(

@@ -64,8 +64,19 @@ public sealed class GitHubConnector
         // instead of changing the route.
         string url = $"{api}/repos/{Uri.EscapeDataString(repo.Owner)}/" +
                      $"{Uri.EscapeDataString(repo.Name)}/issues?state=open&per_page={PageSize}";
-        IssueResponse[] response = await SendAsync<IssueResponse[]>(
-                HttpMethod.Get, url, token, body: null, ct) ?? Array.Empty<IssueResponse>();
+        List<IssueResponse> response = new();
+        for (int page = 1; ; page++)
+        {
+            IssueResponse[] batch = await SendAsync<IssueResponse[]>(
+                    HttpMethod.Get, $"{url}&page={page}", token, body: null, ct) ?? Array.Empty<IssueResponse>();
+            response.AddRange(batch);
+            // A short page is the last one; otherwise pages are read until PageSize items of the
+            // asked kind are in.
+            if (batch.Length < PageSize || response.Count(i => (i.PullRequest is not null) == pullRequests) >= PageSize)
+            {
+                break;
+            }
+        }
 
         List<GitHubItem> items = new();
         foreach (IssueResponse issue in response)
@@ -73,9 +84,6 @@ public sealed class GitHubConnector
             // GitHub only sets pull_request on a pull request. That is the one
             // field that tells the two apart, so it decides where the item goes.
             bool isPull = issue.PullRequest is not null;
-            // Only one page of PageSize items is fetched, and the filtering happens afterwards. A
-            // page filled by the other kind can therefore leave fewer than 30 items here, or none,
-            // even when more are open.
             if (isPull != pullRequests)
             {
                 continue;
