@@ -94,7 +94,8 @@ namespace Mind
                 txtApellido2.Text = null;
                 txtCorreo.Text = null;
 
-                await DependencyService.Get<IToastNotificator>().Notify(ToastNotificationType.Warning, json.title, json.message, TimeSpan.FromSeconds(1), null, true);
+                // Status 0 is the service's empty reply when the post failed: a network error.
+                await DependencyService.Get<IToastNotificator>().Notify(ToastNotificationType.Warning, json.status != 0 ? json.title : "Error", json.status != 0 ? json.message : "Error de Red", TimeSpan.FromSeconds(1), null, true);
             }
         }
 

@@ -59,7 +59,7 @@ public sealed class Screen(Phone phone, Application app)
                 schedule.Tap(schedule.DataSource.Cast<object>().ElementAt(Number(rest) - 1));
                 break;
             case "scan":
-                ((ZXingScannerPage)Current).Deliver(rest);
+                (Current as ZXingScannerPage ?? throw new InvalidOperationException("No hay escáner en pantalla.")).Deliver(rest);
                 break;
             case "back":
                 Current.Navigation.PopAsync();

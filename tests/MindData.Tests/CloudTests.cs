@@ -179,6 +179,8 @@ public class CloudTests(StandIn cloud) : IClassFixture<StandIn>
 
         Assert.Null((await Assert.ThrowsAsync<CloudException>(() => sessions.GetValidSessionAsync(true))).StatusCode);
         Assert.True(sessions.IsSignedIn);
+        var remote = new SupabaseSyncRemote(new HttpClient { Timeout = TimeSpan.FromMilliseconds(300) }, config, sessions);
+        Assert.Null((await Assert.ThrowsAsync<CloudException>(() => remote.ListWorkspacesAsync())).StatusCode);
         await sessions.SignOutAsync();
         Assert.False(sessions.IsSignedIn);
     }

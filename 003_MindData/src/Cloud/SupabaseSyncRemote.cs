@@ -422,10 +422,11 @@ public sealed partial class SupabaseSyncRemote : ISyncRemote
             {
                 response = await http.SendAsync(request, ct);
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
             {
-                // Only network failures are turned into a CloudException here. HTTP error statuses
-                // still go back to the caller as a response.
+                // Only network failures, and a server that never answers until the client's timeout,
+                // are turned into a CloudException here. HTTP error statuses still go back to the
+                // caller as a response.
                 throw new CloudException("Sin conexión con la Nube. Tus notas siguen guardadas en este PC.", null, ex);
             }
 
