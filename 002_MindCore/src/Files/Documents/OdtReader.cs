@@ -95,12 +95,8 @@ public static class OdtReader
         }
 
         if (node is not XElement element) return;
-        if (element.Name == Text + "s")
-            inline.Add(new string(' ', int.TryParse(Attribute(element, Text + "c"), out var count) ? Math.Max(count, 1) : 1), bold, italic, href);
-        else if (element.Name == Text + "tab")
-            inline.Add("\t", bold, italic, href);
-        else if (element.Name == Text + "line-break")
-            inline.Add("\n", bold, italic, href);
+        if (Spacing(element) is { } spacing)
+            inline.Add(spacing, bold, italic, href);
         else if (element.Name == Text + "note" || element.Name == Office + "annotation")
             return;
         else
@@ -135,6 +131,13 @@ public static class OdtReader
                     set.Add((Attribute(list, Style + "name") ?? string.Empty, number));
         return set;
     }
+
+    /// <summary>El texto de un elemento de espacio (<c>text:s</c>, <c>text:tab</c>, <c>text:line-break</c>); null si no es uno.</summary>
+    internal static string? Spacing(XElement element) =>
+        element.Name == Text + "s" ? new string(' ', int.TryParse(Attribute(element, Text + "c"), out var count) ? Math.Max(count, 1) : 1)
+        : element.Name == Text + "tab" ? "\t"
+        : element.Name == Text + "line-break" ? "\n"
+        : null;
 
     private static string? Attribute(XElement element, XName name) => element.Attribute(name)?.Value;
 

@@ -77,9 +77,7 @@ public static class OdsReader
     private static string ParagraphText(XElement paragraph) => string.Concat(paragraph.DescendantNodes().Select(node => node switch
     {
         XText text => text.Value,
-        XElement s when s.Name == Text + "s" => new string(' ', int.TryParse(s.Attribute(Text + "c")?.Value, out int count) ? Math.Max(count, 1) : 1),
-        XElement tab when tab.Name == Text + "tab" => "\t",
-        XElement br when br.Name == Text + "line-break" => "\n",
+        XElement element => OdtReader.Spacing(element) ?? string.Empty,
         _ => string.Empty,
     }));
 
