@@ -55,7 +55,7 @@ public static partial class DocxReader
             var numberId = numbering.Element(W + "numId")?.Attribute(W + "val")?.Value ?? "0";
             // Depth is clamped to 0..8, so a level of 12 indents like level 8 (16 spaces) and an
             // unparsable level becomes 0.
-            var depth = int.TryParse(numbering.Element(W + "ilvl")?.Attribute(W + "val")?.Value, out var level2) ? System.Math.Clamp(level2, 0, 8) : 0;
+            var depth = int.TryParse(numbering.Element(W + "ilvl")?.Attribute(W + "val")?.Value, out var listLevel) ? System.Math.Clamp(listLevel, 0, 8) : 0;
             // Ordered items always get "1. " and rely on Markdown renumbering; the lookup key is
             // the numId plus the level as text, matching how OrderedLists stores it.
             var prefix = context.Ordered.Contains((numberId, depth.ToString())) ? "1. " : "- ";
