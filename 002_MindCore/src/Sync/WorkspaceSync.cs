@@ -41,16 +41,16 @@ public static class WorkspaceSync
 
         foreach (WorkspaceInfo w in settings.Workspaces)
         {
-            remoteById.TryGetValue(w.Id, out RemoteWorkspace? on);
+            remoteById.TryGetValue(w.Id, out RemoteWorkspace? onServer);
             // A server deletion wins unless this device has pending changes for the notebook. In
             // that case it falls through and is uploaded again, which undoes the deletion.
-            if (on?.DeletedAt is not null && !pending.Contains(w.Id))
+            if (onServer?.DeletedAt is not null && !pending.Contains(w.Id))
             {
                 // Lo borró otro equipo: se va de este también. Gana.
                 toDownload.Add(w);
                 continue;
             }
-            if (on is null || pending.Contains(w.Id))
+            if (onServer is null || pending.Contains(w.Id))
             {
                 // Nuevo, o renombrado a oscuras: lo que manda es este equipo.
                 toCreate.Add(new RemoteWorkspace(w.Id, w.Name, null));
@@ -58,7 +58,7 @@ public static class WorkspaceSync
                 continue;
             }
             // Existe en el servidor y no tiene nada pendiente aquí: su nombre manda.
-            local.Add(w with { Name = on.Name });
+            local.Add(w with { Name = onServer.Name });
         }
 
         // Borrados aquí todavía pendientes, pero ya en el servidor.
