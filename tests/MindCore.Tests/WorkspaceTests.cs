@@ -67,7 +67,7 @@ public class WorkspaceTests
 
         Assert.Equal(["Casa", "Local", "Del portátil"], plan.Merged.Workspaces.Select(w => w.Name));
         Assert.Equal([new RemoteWorkspace(local.Id, "Local", null)], plan.ToCreateOnServer);
-        Assert.Equal(deletedThere.Id, Assert.Single(plan.ToDownload).Id);
+        Assert.Equal(deletedThere.Id, Assert.Single(plan.ToRemoveLocally).Id);
 
         var uploaded = WorkspaceSync.MarkUploaded(plan.Merged, plan.ToCreateOnServer);
         Assert.Empty(uploaded.PendingWorkspaceIds);

@@ -8,11 +8,11 @@ namespace Mind.Core.Sync;
 /// más los que este equipo trae pendientes de subir.
 /// </param>
 /// <param name="ToCreateOnServer">A registrar en el servidor antes de subir sus páginas.</param>
-/// <param name="ToDownload">Cuadernos borrados en el servidor que este equipo debe retirar.</param>
+/// <param name="ToRemoveLocally">Cuadernos borrados en el servidor que este equipo debe retirar.</param>
 public sealed record WorkspacePlan(
     AppSettings Merged,
     IReadOnlyList<RemoteWorkspace> ToCreateOnServer,
-    IReadOnlyList<WorkspaceInfo> ToDownload);
+    IReadOnlyList<WorkspaceInfo> ToRemoveLocally);
 
 /// <summary>
 /// Merge puro de la lista de cuadernos entre este equipo y el servidor. Las
@@ -36,7 +36,7 @@ public static class WorkspaceSync
         var pending = settings.PendingWorkspaceIds.ToHashSet();
         var removed = settings.RemovedWorkspaceIds.ToHashSet();
         var toCreate = new List<RemoteWorkspace>();
-        var toDownload = new List<WorkspaceInfo>();
+        var toRemoveLocally = new List<WorkspaceInfo>();
         var local = new List<WorkspaceInfo>();
 
         foreach (WorkspaceInfo w in settings.Workspaces)
@@ -47,7 +47,7 @@ public static class WorkspaceSync
             if (onServer?.DeletedAt is not null && !pending.Contains(w.Id))
             {
                 // Lo borró otro equipo: se va de este también. Gana.
-                toDownload.Add(w);
+                toRemoveLocally.Add(w);
                 continue;
             }
             if (onServer is null || pending.Contains(w.Id))
@@ -89,11 +89,11 @@ public static class WorkspaceSync
 
         // Si este equipo se queda sin nada, el primero de los borrados en el
         // servidor vuelve y se re-sube: un panel vacío no tiene salida.
-        if (local.Count == 0 && toDownload.Count > 0)
+        if (local.Count == 0 && toRemoveLocally.Count > 0)
         {
-            local.Add(toDownload[0]);
-            toCreate.Add(new RemoteWorkspace(toDownload[0].Id, toDownload[0].Name, null));
-            toDownload.RemoveAt(0);
+            local.Add(toRemoveLocally[0]);
+            toCreate.Add(new RemoteWorkspace(toRemoveLocally[0].Id, toRemoveLocally[0].Name, null));
+            toRemoveLocally.RemoveAt(0);
         }
 
         // If the previously active notebook is gone, the first one in the merged list becomes
@@ -114,7 +114,7 @@ public static class WorkspaceSync
                 ? settings.ActiveTab
                 : null,
         };
-        return new WorkspacePlan(merged, toCreate, toDownload);
+        return new WorkspacePlan(merged, toCreate, toRemoveLocally);
     }
 
     /// <summary>
