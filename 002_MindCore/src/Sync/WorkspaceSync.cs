@@ -26,8 +26,6 @@ public sealed record WorkspacePlan(
 /// </remarks>
 public static class WorkspaceSync
 {
-    private const int MaxWorkspaces = 20;
-
     public static WorkspacePlan Plan(
         AppSettings settings, IReadOnlyList<RemoteWorkspace> remote, DateTimeOffset now)
     {
@@ -78,7 +76,7 @@ public static class WorkspaceSync
         {
             // The cap applies only to notebooks discovered on the server. Local notebooks already
             // past MaxWorkspaces are kept.
-            if (local.Count >= MaxWorkspaces)
+            if (local.Count >= Workspaces.MaxWorkspaces)
             {
                 break;
             }
