@@ -47,26 +47,26 @@ public static class SortKeys
             // A missing digit on the low side counts as 0 and a missing or absent high bound
             // counts as 36, one past "z". Example: Between(null, null) gives digit (0+36)/2 = 18,
             // "i".
-            var low_digit = index < low.Length ? DigitAt(low, index) : 0;
-            var high_digit = high is null
+            var lowDigit = index < low.Length ? DigitAt(low, index) : 0;
+            var highDigit = high is null
                 ? Digits.Length
                 : index < high.Length ? DigitAt(high, index) : Digits.Length;
 
             // A gap of at least two leaves room for a middle digit. Example: "a" and "c" are 10
             // and 12, giving "b".
-            if (high_digit - low_digit > 1)
+            if (highDigit - lowDigit > 1)
             {
-                result.Append(Digits[(low_digit + high_digit) / 2]);
+                result.Append(Digits[(lowDigit + highDigit) / 2]);
                 return result.ToString();
             }
 
             // With no room, the low digit is kept and the search moves one position deeper.
             // Example: "a" and "b" give "a" then (0+36)/2 = 18, so "ai".
-            result.Append(Digits[low_digit]);
+            result.Append(Digits[lowDigit]);
 
             // Si los dos dígitos son contiguos, todo lo que siga ya queda por
             // debajo de la cota superior, que deja de limitar.
-            if (high_digit - low_digit == 1)
+            if (highDigit - lowDigit == 1)
             {
                 high = null;
             }
