@@ -76,7 +76,7 @@ public static partial class RtfReader
     /// <summary>Recorre el RTF símbolo a símbolo.</summary>
     private sealed class Parser
     {
-        private readonly string RTF;
+        private readonly string _rtf;
         private readonly Stack<State> _states = new();
         private State _state = new();
 
@@ -104,14 +104,14 @@ public static partial class RtfReader
         private List<IReadOnlyList<string>>? _table;
         private List<string> _row = [];
 
-        public Parser(string rtf) => RTF = rtf;
+        public Parser(string rtf) => _rtf = rtf;
 
         public void Run()
         {
             var i = 0;
-            while (i < RTF.Length)
+            while (i < _rtf.Length)
             {
-                var c = RTF[i];
+                var c = _rtf[i];
 
                 if (c == '{')
                 {
@@ -182,22 +182,22 @@ public static partial class RtfReader
         private int ControlWord(int start)
         {
             var i = start + 1;
-            if (i >= RTF.Length)
+            if (i >= _rtf.Length)
             {
                 return i;
             }
 
-            if (!char.IsAsciiLetter(RTF[i]))
+            if (!char.IsAsciiLetter(_rtf[i]))
             {
                 // Símbolos: \' byte en hexadecimal, \~ espacio fijo, \- guion opcional y los que
                 // obedecen a la propia barra o a las llaves.
-                var symbol = RTF[i];
+                var symbol = _rtf[i];
                 i++;
 
                 switch (symbol)
                 {
-                    case '\'' when i + 1 < RTF.Length &&
-                                   byte.TryParse(RTF.AsSpan(i, 2), NumberStyles.HexNumber, null, out var b):
+                    case '\'' when i + 1 < _rtf.Length &&
+                                   byte.TryParse(_rtf.AsSpan(i, 2), NumberStyles.HexNumber, null, out var b):
                         if (_skipChars > 0)
                         {
                             _skipChars--;
@@ -242,31 +242,31 @@ public static partial class RtfReader
             }
 
             var wordStart = i;
-            while (i < RTF.Length && char.IsAsciiLetter(RTF[i]))
+            while (i < _rtf.Length && char.IsAsciiLetter(_rtf[i]))
             {
                 i++;
             }
 
-            var word = RTF[wordStart..i];
+            var word = _rtf[wordStart..i];
 
             var numberStart = i;
-            if (i < RTF.Length && RTF[i] == '-')
+            if (i < _rtf.Length && _rtf[i] == '-')
             {
                 i++;
             }
 
-            while (i < RTF.Length && char.IsAsciiDigit(RTF[i]))
+            while (i < _rtf.Length && char.IsAsciiDigit(_rtf[i]))
             {
                 i++;
             }
 
             // The parameter is null when there are no digits, when only a '-' is present, or when
             // the number overflows an int.
-            int? parameter = i > numberStart && int.TryParse(RTF.AsSpan(numberStart, i - numberStart), out var n)
+            int? parameter = i > numberStart && int.TryParse(_rtf.AsSpan(numberStart, i - numberStart), out var n)
                 ? n : null;
 
             // Un espacio tras una palabra es el propio delimitador, no texto.
-            if (i < RTF.Length && RTF[i] == ' ')
+            if (i < _rtf.Length && _rtf[i] == ' ')
             {
                 i++;
             }
