@@ -134,7 +134,7 @@ public sealed partial class SupabaseSyncRemote : ISyncRemote
             row["last_sync_at"] = row["last_seen_at"]!.DeepClone();
         }
 
-        using JsonDocument _ = await SendJsonAsync(HttpMethod.Post, "rest/v1/mind_devices?on_conflict=id",
+        using JsonDocument deviceReply = await SendJsonAsync(HttpMethod.Post, "rest/v1/mind_devices?on_conflict=id",
             new JsonArray(row), ct, upsert: true);
 
         // Log de actividad: solo la última actividad por email, nada de contenido.
@@ -151,7 +151,7 @@ public sealed partial class SupabaseSyncRemote : ISyncRemote
             activity["name"] = session.Name;
         }
 
-        using JsonDocument _2 = await SendJsonAsync(HttpMethod.Post, "rest/v1/user_activity?on_conflict=email",
+        using JsonDocument activityReply = await SendJsonAsync(HttpMethod.Post, "rest/v1/user_activity?on_conflict=email",
             new JsonArray(activity), ct, upsert: true);
     }
 
