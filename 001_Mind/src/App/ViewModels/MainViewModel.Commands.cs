@@ -159,7 +159,7 @@ namespace Mind.App.ViewModels
         /// <summary>
         /// Failures are logged and not thrown, so a launch error never escapes the command.
         /// </summary>
-        [RelayCommand] private void OpenProPage() { try { UrlLauncher.Open($"{_isolatedWorkspaceSource.Url.TrimEnd('/')}/app/pro"); } catch (Exception ex) { ErrorLog.Record("UI", ex, "opening the Pro page"); } }
+        [RelayCommand] private void OpenProPage() { try { UrlLauncher.Open($"{_cloud.Url.TrimEnd('/')}/app/pro"); } catch (Exception ex) { ErrorLog.Record("UI", ex, "opening the Pro page"); } }
         [RelayCommand] private void OpenLogin() => IsLoginOpen = true;
         [RelayCommand] private void CloseLogin() => IsLoginOpen = false;
         [RelayCommand(CanExecute = nameof(CanStartLogin))]
@@ -170,7 +170,7 @@ namespace Mind.App.ViewModels
             try
             {
                 // The trailing slash is trimmed so the joined path never holds a double slash.
-                var cloudUrl = $"{_isolatedWorkspaceSource.Url.TrimEnd('/')}/api/auth";
+                var cloudUrl = $"{_cloud.Url.TrimEnd('/')}/api/auth";
                 var token = await new GoogleSignInFlow(cloudUrl).SignInAsync();
                 var credential = new StoredCredential
                 {
@@ -211,7 +211,7 @@ namespace Mind.App.ViewModels
                 LoginBusy = false;
             }
         }
-        [RelayCommand] private void OpenObmetroSignUp() { try { UrlLauncher.Open($"{_isolatedWorkspaceSource.Url.TrimEnd('/')}/app/signup"); } catch (Exception ex) { ErrorLog.Record("UI", ex, "opening sign-up"); } }
+        [RelayCommand] private void OpenObmetroSignUp() { try { UrlLauncher.Open($"{_cloud.Url.TrimEnd('/')}/app/signup"); } catch (Exception ex) { ErrorLog.Record("UI", ex, "opening sign-up"); } }
         [RelayCommand] private Task UseLocalModeAsync() => UseLocalModeCoreAsync();
         [RelayCommand] private Task UseCloudModeAsync() => UseCloudModeCoreAsync();
         [RelayCommand] private Task SignOutAsync() => SignOutCoreAsync(removeLocalUser: false);

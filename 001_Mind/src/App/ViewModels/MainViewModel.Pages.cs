@@ -23,7 +23,7 @@ public sealed partial class MainViewModel
     private readonly AppPaths _paths;
     private AppSettings _settings;
     private readonly SemaphoreSlim _settingsGate = new(1, 1);
-    private readonly CloudAddresses _isolatedWorkspaceSource;
+    private readonly CloudAddresses _cloud;
     private readonly SqlitePageRepository _repository;
     private readonly PageService _pages;
     private readonly CredentialStore _credentials;
@@ -56,7 +56,7 @@ public sealed partial class MainViewModel
         AiClient ai, FileCatalog files, TransformPipeline transforms, ConnectionStore connectionStore,
         ConnectionManager connections, ConnectionActions connectionActions, UpdateChecker updates, ProfileService profiles)
     {
-        (_paths, _settings, _isolatedWorkspaceSource, _repository, _pages) = (paths, settings, cloud, repository, pages);
+        (_paths, _settings, _cloud, _repository, _pages) = (paths, settings, cloud, repository, pages);
         (_credentials, _sessions, _http, _remote, _sync, _ai) = (credentials, sessions, http, remote, sync, ai);
         (_fileCatalog, _transformPipeline, _connectionStore, _connections) = (files, transforms, connectionStore, connections);
         (_connectionActions, _updates, _profiles) = (connectionActions, updates, profiles);
