@@ -36,7 +36,6 @@ namespace Mind
             }
             set
             {
-                var obj = string.Format("{0}", this.descripcion == null ? "" : this.descripcion.Length <= 70 ? descripcion : string.Format("{0}{1}", Cadenas.Truncate(this.descripcion, 70), "..."));
             }
         }
     }

@@ -29,7 +29,6 @@ namespace Mind
             }
             set
             {
-                var obj = string.Format("{0} {1} {2}", this.nombre, this.apellido1, this.apellido2);
             }
         }
     }
