@@ -5,7 +5,7 @@ namespace Mind
     /// <summary>The events server's calls, as RestService makes them.</summary>
     public interface IRestService
     {
-        Task<JsonLogin> RefreshDataAsync(string usuario, string contrasena);
+        Task<JsonLogin> LoginDataAsync(string usuario, string contrasena);
 
         Task<JsonEventosUsuario> EventosUsuarioDataAsync(int idUsuario);
 

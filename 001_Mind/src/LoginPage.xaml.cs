@@ -74,7 +74,7 @@ namespace Mind
                 return;
             }
 
-            JsonLogin jsonLogin = await App.TodoManager.GetTasksAsync(txtUsuario.Text, txtContrasena.Text);
+            JsonLogin jsonLogin = await App.TodoManager.LoginAsync(txtUsuario.Text, txtContrasena.Text);
             // Re-enabled only after the server call returns, so taps during the request cannot
             // start a second sign-in.
             btnLogin.IsEnabled = true;

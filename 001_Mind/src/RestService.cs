@@ -21,7 +21,7 @@ namespace Mind
             client.MaxResponseContentBufferSize = 256000;
         }
 
-        public async Task<JsonLogin> RefreshDataAsync(string usuario, string contrasena)
+        public async Task<JsonLogin> LoginDataAsync(string usuario, string contrasena)
         {
             Items = new JsonLogin();
 
@@ -29,13 +29,13 @@ namespace Mind
             var route = uri + "/usuarios/login";
             try
             {
-                var todoItem = new Dictionary<string, string>
+                var credenciales = new Dictionary<string, string>
                 {
                     {"usuario", usuario},
                     {"contrasena", contrasena}
                 };
 
-                var json = JsonConvert.SerializeObject(todoItem);
+                var json = JsonConvert.SerializeObject(credenciales);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 HttpResponseMessage response = await client.PostAsync(route, content);
 

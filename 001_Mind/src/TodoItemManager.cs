@@ -13,9 +13,9 @@ namespace Mind
             restService = service;
         }
 
-        public Task<JsonLogin> GetTasksAsync(string usuario, string contrasena)
+        public Task<JsonLogin> LoginAsync(string usuario, string contrasena)
         {
-            return restService.RefreshDataAsync(usuario, contrasena);
+            return restService.LoginDataAsync(usuario, contrasena);
         }
 
         public Task<JsonEventosUsuario> GetEventosUsuarioTasksAsync(int idUsuario)

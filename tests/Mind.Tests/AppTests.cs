@@ -136,7 +136,7 @@ public class AppTests(EventsServerFixture events) : IClassFixture<EventsServerFi
 
         public Task<JsonPrograma> ProgramaDataAsync(int idEvento) => Task.FromResult(new JsonPrograma { status = 404, title = "Evento", message = "El evento no existe." });
 
-        public Task<JsonLogin> RefreshDataAsync(string usuario, string contrasena) => throw new NotSupportedException();
+        public Task<JsonLogin> LoginDataAsync(string usuario, string contrasena) => throw new NotSupportedException();
 
         public Task<JsonInvitacion> EventosUsuarioAsistenciaDataAsync(int idEvento, int idUsuario, bool asistir) => throw new NotSupportedException();
 
